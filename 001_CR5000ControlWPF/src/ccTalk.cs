@@ -58,6 +58,31 @@ namespace ccTalk
         FILE_VERIFY_ERROR_TYPE_1 = 252
     };
 
+    //how HIDDevice.ReadCCTalk decodes a reply
+    public enum ccTalkReplyType
+    {
+        none,
+        ACK,
+        text,
+        decimal_cummulative,
+        decimal_cummulative_separators,
+        decimalValue,
+        date,
+        comms_rev,
+        hopper_balance,
+        level_sensor,
+        activity_register,
+        verify_money_out,
+        retail_fault_code,
+        master_coin_count,
+        input_lines,
+        opto_states,
+        opto_states_fast,
+        sdd_block,
+        non_fatal_fault_codes,
+        coin_program_end
+    };
+
     //message ccTalk headers
     public enum ccTalkSubHeaderMech
     {

@@ -543,7 +543,7 @@ namespace HID
                         if (i == 5)
                             _resp.decimalCumulative += data[i];
                         else
-                            _resp.decimalCumulative += (i - 5) * 256 * data[i];
+                            _resp.decimalCumulative += (int)(Math.Pow(256, i - 5) * data[i]);
                     }
                 }
                 else

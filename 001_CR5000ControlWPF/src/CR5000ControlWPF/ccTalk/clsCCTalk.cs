@@ -790,15 +790,15 @@ namespace ccTalk
         {
             byte[] data = BitConverter.GetBytes(value);
 
-            byte[] packet = new byte[9];
+            byte[] packet = new byte[8];
             packet[0] = (byte)_dest; //dest
             packet[1] = 0x03; //length
             packet[2] = (byte)_src; //source
             packet[3] = 0x78; //hdr - set variable set
             packet[4] = (byte)hopperID; //Hopper ID
-            for (int loop = 0; loop < data.Length; loop++)
+            for (int loop = 0; loop < 2; loop++)
                 packet[5+loop] = data[loop]; //data
-            packet[8] = buildSimpleCCTalkChecksum(packet);
+            packet[7] = buildSimpleCCTalkChecksum(packet);
 
             _hid.WriteCCTalk(packet);
             _hid.ReadCCTalk(ccTalkReplyType.ACK);

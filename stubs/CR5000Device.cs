@@ -63,7 +63,7 @@ namespace HID
         private List<byte> _upload;
         private int _uploadTarget;
         private bool _factoryMode;
-        private int _memoryBlock;
+        private Peripheral _memoryPeripheral;
 
         public CR5000Device(string serialNumberHID)
         {
@@ -369,21 +369,24 @@ namespace HID
         #endregion
 
         #region factory mode
+        /// <summary>
+        /// Header 164: enter (255) and leave (0) factory mode; memory transfer (249) of a peripheral
+        /// answers its memory length and read flash (247) its 48-byte blocks, empty past the end
+        /// </summary>
         private void factoryMode(byte[] p, byte[] d)
         {
-            Peripheral x;
-            peripherals.TryGetValue(p[0] == 55 ? 1 : p[0] == 2 ? 2 : p[0] == 11 ? 7 : p[0] == 12 ? 8 : p[0], out x);
             switch (d[0])
             {
-                case 255: _factoryMode = true; _memoryBlock = 0; ack(p); break;
+                case 255: _factoryMode = true; ack(p); break;
                 case 0: _factoryMode = false; ack(p); break;
-                case 249: _memoryBlock = 0; ack(p); break;
+                case 249:
+                    if (!_factoryMode || d.Length < 2 || !peripherals.ContainsKey(d[1]) || !peripherals[d[1]].fitted) { reply(p, NAK, new byte[0]); break; }
+                    _memoryPeripheral = peripherals[d[1]];
+                    number(p, _memoryPeripheral.memory.Length, 4);
+                    break;
                 case 247:
-                case 253:
-                    if (!_factoryMode || x == null) { reply(p, NAK, new byte[0]); break; }
-                    byte[] block = x.memory.Skip(_memoryBlock * 128).Take(128).ToArray();
-                    _memoryBlock++;
-                    ack(p, block);
+                    if (!_factoryMode || _memoryPeripheral == null) { reply(p, NAK, new byte[0]); break; }
+                    ack(p, _memoryPeripheral.memory.Skip(BitConverter.ToUInt16(d, 1) * 48).Take(48).ToArray());
                     break;
                 default: reply(p, NAK, new byte[0]); break;
             }

@@ -453,7 +453,7 @@ namespace CR5000ControlWPF
                                     ccTalk.coinProgrammingResponse _pr =
                                         _cct.programCoinSpecNew(Path.Combine(_curFLD, string.Format("{0}.bin", _arg.coinIDs[i])), (i + 1), false);
 
-                                    if (_pr != coinProgrammingResponse.PCR_SUCCESS)
+                                    if (_pr != coinProgrammingResponse.OK)
                                         _error = string.Format("Failed to program {0} to channel {1} due to {2}", _arg.coinIDs[i],
                                             i + 1, clsLookUpTable.programmingErrorCode((int)_pr));
                                 }
@@ -495,7 +495,7 @@ namespace CR5000ControlWPF
                             ccTalk.coinProgrammingResponse _pr =
                                         _cct.programCoinSpecNew(Path.Combine(_curFLD, string.Format("{0}.bin", _arg.macro)), 1, false);
 
-                            if (_pr != coinProgrammingResponse.PCR_SUCCESS)
+                            if (_pr != coinProgrammingResponse.OK)
                                 _error = string.Format("Failed to program master coin list using {0} due to {1}", _arg.macro, clsLookUpTable.programmingErrorCode((int)_pr));
                         }
 

@@ -21,4 +21,15 @@ namespace CR5000ControlWPF
         SHOW = 1,
         UPDATE = 2
     }
+
+    /// <summary>
+    /// Result of one task of a script
+    /// </summary>
+    public enum scriptTaskResult
+    {
+        pass,
+        fail,
+        not_applicable,
+        cancel
+    }
 }

@@ -83,4 +83,20 @@ namespace CR5000ControlWPF
         public transactionTest() { }
         public transactionTest(string coinID, int coinValue, int coinQuantity) { _cid = coinID; _cval = coinValue; _cqty = coinQuantity; }
     }
+
+    /// <summary>
+    /// Audit counter blocks of the recycler (the audit index of getAuditCounter)
+    /// </summary>
+    public enum auditCode
+    {
+        cashbox_counts = 4
+    }
+
+    /// <summary>
+    /// Counters of the cashbox counts audit block
+    /// </summary>
+    public enum auditCounterCashbox
+    {
+        unknownCoins = 0
+    }
 }

@@ -517,7 +517,7 @@ namespace CR5000ControlWPF
 				if (_logResults)
 				{
 					string logComment = "Device Comms Failure Suspected\n\n";
-					HID.HIDDeviceInfo[] hdi = HID.HIDBrowseDevices.BrowseAll();
+					HID.HIDDeviceInfo[] hdi = HID.HIDBrowseDevices.BrowseAll().ToArray();
 					foreach (HID.HIDDeviceInfo h in hdi)
 					{
 						logComment += string.Format("HID Device Report\nManufacturer: {0}\nProduct: {1}\nSerial Number: {2}\nPID: {3:X4} VID: {4:X4}\nPath: {5}\n\n", h.Manufacturer, h.Product, h.SerialNumber, h.PID, h.VID, h.Path);

@@ -238,7 +238,7 @@ namespace CR5000ControlWPF
             //select file to program
             string saveLast = selectFileDialog(this.txtBrowse, Properties.Settings.Default.lastBrowsePath);
 
-            if (saveLast.Length > 0) Properties.Settings.Default.lastBrowsePath = saveLast;
+            if (saveLast.Length > 0) Properties.Settings.Default.lastBrowsePath = System.IO.Path.GetDirectoryName(saveLast);
 
             Properties.Settings.Default.Save();
 

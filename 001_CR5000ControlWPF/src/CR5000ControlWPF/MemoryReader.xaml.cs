@@ -262,7 +262,7 @@ namespace CR5000ControlWPF
             string path = selectFolderDialog(Properties.Settings.Default.lastMemoryExtractLocation);
             if (path.Length > 0)
             {
-                Properties.Settings.Default.lastLoadedScript = path;
+                Properties.Settings.Default.lastMemoryExtractLocation = path;
                 Properties.Settings.Default.Save();
                 folderpath = path;
             }

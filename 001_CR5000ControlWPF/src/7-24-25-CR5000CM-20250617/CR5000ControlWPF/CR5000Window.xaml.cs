@@ -342,6 +342,7 @@ namespace CR5000ControlWPF
 		private void peripheralLoadComplete(object sender, RunWorkerCompletedEventArgs e)
 		{
 			peripheralValues value = (peripheralValues)e.Result;
+			if (value == null) return;
 			displayPeripheralBGW(value);
 
 			switch (value.type)
@@ -1392,7 +1393,7 @@ namespace CR5000ControlWPF
 			ccTalkRetailFaultCode liveRetailerCCT = _cct.requestRetailFaultCode();
 			if (liveRetailerCCT.xValue + liveRetailerCCT.yValue + liveRetailerCCT.zValue == 0 )
 			{
-				TransactionViewNew frm = new TransactionViewNew(_productName);
+				TransactionView frm = new TransactionView();
 				frm.ShowDialog();
 				frm = null;
 
@@ -1564,7 +1565,7 @@ namespace CR5000ControlWPF
         /// </summary>
         private void launchNFFWindow()
         {
-            nonfatal frm = new nonfatal(_cct.requestNonFaultCodes().translateFaultCodes(Properties.Resources.xyzFaultCodes));
+            nonfatal frm = new nonfatal(getNFFReport());
             frm.ShowDialog();
             frm = null;
         }

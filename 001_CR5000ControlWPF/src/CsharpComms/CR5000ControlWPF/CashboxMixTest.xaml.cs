@@ -673,7 +673,8 @@ namespace CR5000ControlWPF
 			{
 				radLogOn.IsEnabled = radLogOff.IsEnabled = radAppendYes.IsEnabled = radAppendNo.IsEnabled = true;
 			}
-			startRecycling();
+			if (_ctr < _lmt)
+				startRecycling();
 		}
 
 		private void finishPrimeManual(object sender, RunWorkerCompletedEventArgs e)

@@ -41,7 +41,7 @@ namespace HID
         public string serialNumberHID, productHID = "CR5000", manufacturerHID = "Crane Payment Innovations";
         public string devicePath { get { return @"\\?\hid#vid_106f&pid_000c#" + serialNumberHID; } }
         public string manufacturer = "CPI", category = "Payout", productCode = "CR5000", buildCode = "STD";
-        public string softwareRevision = "XCC-S1-00-84", bootloaderRevision = "XCC-B1-00-05", baseYear = "2000";
+        public string baseYear = "2000";
         public int serialNumber = 123456;
         public ushort creationDate = (ushort)((20 << 9) | (3 << 5) | 15), modifiedDate = (ushort)((24 << 9) | (6 << 5) | 1);
         public Dictionary<int, Peripheral> peripherals = new Dictionary<int, Peripheral>();
@@ -80,7 +80,7 @@ namespace HID
                 p.memory = Enumerable.Range(0, 600).Select(i => (byte)(i + type)).ToArray();
                 peripherals[type] = p;
             }
-            peripherals[1].firmware = softwareRevision;
+            peripherals[1].firmware = "XCC-S1-00-84";
             string[] hopperCoins = { "GB100A", "GB050A", "GB020A", "GB010A" };
             for (int hopper = 0; hopper < 4; hopper++)
             {
@@ -172,8 +172,8 @@ namespace HID
                 case 245: text(p, category); break;
                 case 192: text(p, buildCode); break;
                 case 242: number(p, serialNumber, 3); break;
-                case 241: text(p, softwareRevision); break;
-                case 76: text(p, bootloaderRevision); break;
+                case 241: text(p, peripherals[1].firmware); break;
+                case 76: text(p, peripherals[1].bootloader); break;
                 case 4: ack(p, 1, 4, 7); break;
                 case 170: text(p, baseYear); break;
                 case 196: number(p, creationDate, 2); break;
@@ -213,7 +213,7 @@ namespace HID
                 case 59: ack(p, new byte[d[0] == 88 ? 32 : d[0] == 96 ? 4 : d[0] == 0x52 ? 3 : 0]); break;
                 case 166: ack(p, new byte[9]); break;
                 case 86: number(p, coinsIn[d[1] % 32], 4); break;
-                case 88: text(p, softwareRevision); break;
+                case 88: text(p, peripherals[1].firmware); break;
                 case 56:
                     creationDate = BitConverter.ToUInt16(d, 2);
                     serialNumber = (int)BitConverter.ToUInt32(d, 4);
@@ -325,11 +325,6 @@ namespace HID
                     peripherals[_uploadTarget].firmware = revision.Value;
                 else
                     peripherals[_uploadTarget].bootloader = revision.Value;
-                if (_uploadTarget == 1)
-                {
-                    softwareRevision = peripherals[1].firmware;
-                    bootloaderRevision = peripherals[1].bootloader;
-                }
             }
             _upload = null;
             ack(p);

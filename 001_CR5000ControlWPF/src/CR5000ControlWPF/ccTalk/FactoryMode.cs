@@ -99,7 +99,7 @@ namespace ccTalk
             packet[3] = 164; //hdr - factory mode
             packet[4] = (byte)subHeader; //sub hdr
             data.CopyTo(packet, 5);
-            packet[packet.Length - 1] = (byte)((256 - (packet.Sum(b => (int)b) % 256)) % 256);
+            packet[packet.Length - 1] = clsCCTalk.buildSimpleCCTalkChecksum(packet);
 
             _hid.WriteCCTalk(packet);
             _hid.ReadCCTalk(ccTalkReplyType.none);

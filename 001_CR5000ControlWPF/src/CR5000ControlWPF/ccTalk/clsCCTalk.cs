@@ -2418,7 +2418,7 @@ namespace ccTalk
         /// <param name="offset">Start of the packet in the array</param>
         /// <param name="lengthMultiplyer">Multiplier applied to the length byte</param>
         /// <returns>Checksum byte</returns>
-        private byte buildSimpleCCTalkChecksum(byte[] packet, int offset = 0, int lengthMultiplyer = 1)
+        internal static byte buildSimpleCCTalkChecksum(byte[] packet, int offset = 0, int lengthMultiplyer = 1)
         {
             int sum = 0;
             int length = packet[1 + offset] * lengthMultiplyer;

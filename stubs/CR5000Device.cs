@@ -1,7 +1,10 @@
 // Stand-in for the CR5000 coin recycler itself, behind stubs/Libraries.cs: a plain device model
-// with no timing and no physics. It takes the ccTalk packets that the program writes in 65-byte
-// HID reports, refuses a bad checksum with a NAK (header 5), and answers each header that
-// clsCCTalk and FactoryMode send from its own state, which the program's writes change.
+// with no physics and one timing, a reset's: after it ACKs a reset it is off the USB for a second,
+// then back with recyclerInitialising set in its activity register until 12 s after the reset,
+// late enough for the windows that wait 7 to 10 s before they look for it. It takes the ccTalk
+// packets that the program writes in 65-byte HID reports, refuses a bad checksum with a NAK
+// (header 5), and answers each header that clsCCTalk and FactoryMode send from its own state,
+// which the program's writes change.
 // Coin specs: the first six bytes of a spec image are its coin ID, the seventh its issue.
 // Firmware: a revision text "XCx-Sn-nn-nn" (or "-Bn-" for a bootloader) in the image becomes
 // the peripheral's revision when the upload ends.
@@ -64,6 +67,14 @@ namespace HID
         private int _uploadTarget;
         private bool _factoryMode;
         private Peripheral _memoryPeripheral;
+        private DateTime _resetAt = DateTime.MinValue;
+
+        /// <summary>
+        /// Off the USB for a second after a reset
+        /// </summary>
+        public bool present { get { return DateTime.Now >= _resetAt.AddSeconds(1); } }
+
+        private bool initialising { get { return DateTime.Now < _resetAt.AddSeconds(12); } }
 
         public CR5000Device(string serialNumberHID)
         {
@@ -164,7 +175,11 @@ namespace HID
             switch (p[3])
             {
                 case 254: case 231: case 146: case 68: case 240: case 85: case 121: case 87: case 1:
-                    if (p[3] == 1) resets++;
+                    if (p[3] == 1)
+                    {
+                        resets++;
+                        _resetAt = DateTime.Now;
+                    }
                     ack(p);
                     break;
                 case 244: text(p, productCode); break;
@@ -201,7 +216,7 @@ namespace HID
                     break;
                 case 138: endFirmware(p); break;
                 case 126: moneyIn = 0; moneyOut = 0; ack(p); break;
-                case 123: ack(p, activityRegister1, activityRegister2); break;
+                case 123: ack(p, (byte)(activityRegister1 | (initialising ? 0x01 : 0x00)), activityRegister2); break;
                 case 128: number(p, moneyIn, 4); break;
                 case 127: number(p, moneyOut, 4); break;
                 case 124: number(p, moneyOut, 4); break;

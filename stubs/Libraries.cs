@@ -1,7 +1,8 @@
 // Stand-in for Windows' HID API (kernel32, hid.dll, setupapi), used off Windows in place of
 // 001_CR5000ControlWPF/src/CR5000ControlWPF/Libraries.cs. The same members, answering as Windows
 // would for the CR5000s attached through CR5000Device.attached (VID 0x106F, PID 0x000C, 65-byte
-// reports); what the program writes goes to the device model, what it reads comes from it.
+// reports); what the program writes goes to the device model, what it reads comes from it. A device
+// that is off the USB after a reset is neither listed nor opened; handles opened before still reach it.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -62,12 +63,14 @@ namespace HID
                 return _handles.TryGetValue(handle.DangerousGetHandle(), out d) ? d : null;
         }
 
+        private static List<CR5000Device> present { get { return CR5000Device.attached.FindAll(d => d.present); } }
+
         #region kernel32
         public static SafeFileHandle CreateFile(string fileName, uint desiredAccess, int shareMode, IntPtr securityAttributes, int creationDisposition, int flagsAndAttributes, IntPtr templateFile)
         {
             foreach (CR5000Device d in CR5000Device.attached)
             {
-                if (d.devicePath == fileName)
+                if (d.devicePath == fileName && d.present)
                 {
                     lock (_handles)
                     {
@@ -184,12 +187,12 @@ namespace HID
         public static bool SetupDiEnumDeviceInterfaces(IntPtr deviceInfoSet, int deviceInfoData, ref Guid interfaceClassGuid, uint memberIndex, ref DeviceInterfaceData deviceInterfaceData)
         {
             deviceInterfaceData.Reserved = new IntPtr(memberIndex);
-            return memberIndex < CR5000Device.attached.Count;
+            return memberIndex < present.Count;
         }
 
         public static bool SetupDiGetDeviceInterfaceDetail(IntPtr deviceInfoSet, ref DeviceInterfaceData deviceInterfaceData, ref DeviceInterfaceDetailData deviceInterfaceDetailData, uint deviceInterfaceDetailDataSize, ref uint requiredSize, IntPtr deviceInfoData)
         {
-            deviceInterfaceDetailData.DevicePath = CR5000Device.attached[deviceInterfaceData.Reserved.ToInt32()].devicePath;
+            deviceInterfaceDetailData.DevicePath = present[deviceInterfaceData.Reserved.ToInt32()].devicePath;
             return true;
         }
 

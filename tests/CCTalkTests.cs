@@ -202,8 +202,17 @@ namespace CR5000ControlWPF.Tests
             Assert.True(cct.setRealTimeClock(1800000000));
             Assert.Equal(new System.DateTime(2027, 1, 15, 8, 0, 0), cct.getRealTimeClock());
             Assert.Equal(new System.DateTime(2020, 3, 15), cct.getCreationDate());
+            Assert.False(cct.getActivityRegister().recyclerInitialising);
             Assert.True(cct.resetDevice());
             Assert.Equal(1, device.resets);
+
+            // off the USB at once, then back and initialising, as CurrencyChange waits for it
+            Assert.Null(clsCCTalkSupport.getDeviceBySerialNumber(device.serialNumberHID));
+            System.Threading.Thread.Sleep(1200);
+            HIDDevice reconnected = new HIDDevice();
+            Assert.True(reconnected.Open(clsCCTalkSupport.getDeviceBySerialNumber(device.serialNumberHID)));
+            Assert.True(new clsCCTalk(reconnected).getActivityRegister().recyclerInitialising);
+            reconnected.Close();
         }
     }
 }

@@ -288,7 +288,7 @@ namespace CR5000ControlWPF
 
             // Map amounts dispensed to Hopper ID's
             // Loop trough types
-            for (int type = 1; type < coinsOutByType.Length; type++)
+            for (int type = 0; type < coinsOutByType.Length; type++)
             {
                 if (coinsOutByType[type] > 0)
                 {
@@ -374,7 +374,7 @@ namespace CR5000ControlWPF
                 bool isHopperCoin = false;
                 // Map amounts dispensed to Hopper ID's
                 // Loop trough types
-                for (int type = 1; type < coinsOutByType.Length; type++)
+                for (int type = 0; type < coinsOutByType.Length; type++)
                 {
                     if (coinsOutByType[type] > 0)
                     {

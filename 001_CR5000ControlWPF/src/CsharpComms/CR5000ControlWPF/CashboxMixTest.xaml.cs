@@ -379,6 +379,8 @@ namespace CR5000ControlWPF
 		//13 When background worker completes trigger prime (log cycle details in prime)
 		private void recycle_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
+			if (e.Cancelled)
+				return;
 			//13a: get end timer, then issue magazine prime
 			PrimeTestInfo pti = (PrimeTestInfo)e.Result;
 			_bpt = DateTime.Now - _bpts;
@@ -471,8 +473,6 @@ namespace CR5000ControlWPF
 			{
 				if (_bgw.IsBusy)
 					_bgw.CancelAsync();
-				_bgw.Dispose();
-				_bgw = null;
 			}
 		}
 
@@ -646,6 +646,8 @@ namespace CR5000ControlWPF
 
 		private void finishPrime(object sender, RunWorkerCompletedEventArgs e)
 		{
+			if (e.Cancelled)
+				return;
 			PrimeTestInfo pti = (PrimeTestInfo)e.Result;
 			buildMagazineContent();
 			if(_bgw != null)

@@ -315,9 +315,9 @@ namespace CR5000ControlWPF
                                 {
                                     int type = Convert.ToInt32(getXMLAttribute(x.Attributes, "Device"));
                                     if (checkPeripheralFitted(Convert.ToInt32(getXMLAttribute(x.Attributes, "Device"))))
-                                        createTaskEntry(String.Format("{0} is fitted", getPeripheralDescription(type)), scriptTaskResult.not_applicable, true);
+                                        taskList.Add(createBGWTaskEntry(String.Format("{0} is fitted", getPeripheralDescription(type)), scriptTaskResult.not_applicable, true));
                                     else
-                                        createTaskEntry(String.Format("{0} is not fitted", getPeripheralDescription(type)), scriptTaskResult.not_applicable, true);
+                                        taskList.Add(createBGWTaskEntry(String.Format("{0} is not fitted", getPeripheralDescription(type)), scriptTaskResult.not_applicable, true));
                                 }
                                 break;
                             case "READCOINID":

@@ -602,7 +602,7 @@ namespace CR5000ControlWPF
 
             ccTalkVerifyMoneyOut vts = cct.verifyMoneyOut();
             int funds = cct.requestMoneyOut();
-            lblPOPaidVal.Content = target;
+            lblPOPaidVal.Content = funds;
             int[] fundCounts = cct.requestCoinsOutByType();
 
             for (int j = 0; j < 16; j++) GetCountLabel(j, false).Content = fundCounts[j].ToString();

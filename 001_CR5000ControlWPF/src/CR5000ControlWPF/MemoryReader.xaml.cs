@@ -18,6 +18,7 @@ namespace CR5000ControlWPF
         private string folderpath = string.Empty;
         private string foldersub = string.Empty;
         private string _productName = string.Empty;
+        private bool sddRequested = false;
 
 
         /// <summary>
@@ -315,6 +316,7 @@ namespace CR5000ControlWPF
 
             barAll.Value = barCnt.Value = barVal.Value = barTcr.Value = barCbx.Value = barHp1.Value = barHp2.Value = barHp3.Value = barHp4.Value = 0;
             this.foldersub = buildSubFolder();
+            this.sddRequested = chkSDD.IsChecked.Value;
             this.bgwCollect = new BackgroundWorker();
             this.bgwCollect.WorkerReportsProgress = true;
             this.bgwCollect.WorkerSupportsCancellation = false;
@@ -382,18 +384,19 @@ namespace CR5000ControlWPF
                     }
                     fs.Close();
                 }
+            }
 
-                /* Write the SDD if on the controller */
-                if (mp.PeripheralType == peripheralTypes.CONTROLLER)
+            /* Write the SDD if on the controller */
+            if (mp.PeripheralType == peripheralTypes.CONTROLLER && mp.SDD != null)
+            {
+                if (!Directory.Exists(exportFolder)) { Directory.CreateDirectory(exportFolder); }
+                using (FileStream fs = new FileStream(Path.Combine(exportFolder, "SDD.bin"), System.IO.FileMode.CreateNew))
                 {
-                    using (FileStream fs = new FileStream(Path.Combine(exportFolder, "SDD.bin"), System.IO.FileMode.CreateNew))
+                    using (BinaryWriter bw = new BinaryWriter(fs))
                     {
-                        using (BinaryWriter bw = new BinaryWriter(fs))
-                        {
-                            bw.Write(mp.SDD);
-                        }
-                        fs.Close();
+                        bw.Write(mp.SDD);
                     }
+                    fs.Close();
                 }
             }
 
@@ -489,7 +492,7 @@ namespace CR5000ControlWPF
             {
                 mr = new MemoryReaderPeripheral(mr.PeripheralType, fm.ReadMemory(true, mr.PeripheralType), mr.Requested, mr.IsFitted);
             }
-            if (mr.PeripheralType == peripheralTypes.CONTROLLER) mr.SDD = this.fm.ReadSDD(true);
+            if (mr.PeripheralType == peripheralTypes.CONTROLLER && this.sddRequested) mr.SDD = this.fm.ReadSDD(true);
 
             e.Result = mr;
         }

@@ -29,6 +29,7 @@ namespace CR5000ControlWPF
 		public TransactionView()
 		{
 			InitializeComponent();
+			this.KeyDown += onButtonPress;
 			initComms();
 			//get masters
 			for (int a = 0; a < 32; a++) _mcl.Add(_cct.requestMasterCoinListID(a + 1)); //assuming the same masters are in all M32s

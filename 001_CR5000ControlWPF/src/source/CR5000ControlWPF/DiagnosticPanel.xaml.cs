@@ -67,6 +67,7 @@ namespace CR5000ControlWPF
             else
             {
                 setConnectedImage(false);
+                setUpDeviceSniffer();
             }
         }
 

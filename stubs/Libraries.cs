@@ -68,9 +68,9 @@ namespace HID
         #region kernel32
         public static SafeFileHandle CreateFile(string fileName, uint desiredAccess, int shareMode, IntPtr securityAttributes, int creationDisposition, int flagsAndAttributes, IntPtr templateFile)
         {
-            foreach (CR5000Device d in CR5000Device.attached)
+            foreach (CR5000Device d in present)
             {
-                if (d.devicePath == fileName && d.present)
+                if (d.devicePath == fileName)
                 {
                     lock (_handles)
                     {

@@ -836,7 +836,7 @@ namespace CR5000ControlWPF
         private void radOn_Checked(object sender, RoutedEventArgs e)
         {
 
-            if (radOSOn != null)
+            if (radILOn != null)
             {
                 int enabled = 0;
                 if (radACOn.IsChecked.Value)

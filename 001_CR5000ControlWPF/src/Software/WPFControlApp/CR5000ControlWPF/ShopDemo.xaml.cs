@@ -583,7 +583,7 @@ namespace CR5000ControlWPF
             int target = (int)e.Result;
 
             int funds = cct.requestMoneyIn();
-            lblPIValue.Content = lblPIPaid.Content = funds.ToString();
+            lblPICTotal.Content = lblPIPaid.Content = funds.ToString();
             int[] fundCounts = cct.requestCoinsInByType();
 
             for (int j = 0; j < 16; j++) GetCountLabel(j, true).Content = fundCounts[j].ToString();

@@ -154,6 +154,8 @@ namespace CR5000ControlWPF.Tests
         public void ReadsAndDecodesTheSDD()
         {
             Assert.True(cct.setHostIDStrings("Corner Shop", "TILL1", "CH1", "MB1", "00:11", "Windows", "1.0", "2.0", "S1", "L2", "en", "GBP"));
+            new byte[] { 0x01, 0x02, 0x03, 0xC5 }.CopyTo(device.sdd, 228 + 40);
+            new byte[] { 0xFF, 0xFF, 0x20, 0x00 }.CopyTo(device.sdd, 228 + 48);
 
             byte[] sdd = cct.readSDDFile();
             Assert.Equal(4752, sdd.Length);
@@ -163,6 +165,9 @@ namespace CR5000ControlWPF.Tests
             Assert.Equal("Corner Shop", decoded.customerData.retailer.Trim());
             Assert.Equal("GBP", decoded.customerData.codeCurrency.Trim());
             Assert.NotNull(decoded.doorController);
+            Assert.Equal(unchecked((int)0xC5030201), decoded.controllerData.serialNumber);
+            Assert.Equal(new System.DateTime(), decoded.controllerData.dateManufacturing);
+            Assert.Equal(new System.DateTime(), decoded.controllerData.dateLastModified);
         }
 
         [Fact]

@@ -85,7 +85,7 @@ namespace SDD {
             int i = 0;
 
             for (int k = start; k < (start + length); k++) {
-                i = i + (int)((Math.Pow(256, k - start)) * array[k]);
+                i = i | (array[k] << (8 * (k - start)));
             }
 
             return i;
@@ -118,6 +118,10 @@ namespace SDD {
             }
 
             year = year + ((msb & 62) / 2);
+
+            if (month < 1 || month > 12 || day < 1 || day > DateTime.DaysInMonth(year, month)) {
+                return new DateTime();
+            }
 
             return new DateTime(year, month, day);
         }

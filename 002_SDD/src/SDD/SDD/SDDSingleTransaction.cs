@@ -116,7 +116,7 @@ namespace SDD
             int timeCode = 0;
             for (int j = 0; j < 4; j++)
             {
-                timeCode += (int)(Math.Pow(256, j) * data[j]);
+                timeCode |= data[j] << (8 * j);
             }
             _tim = new DateTime(1970, 1, 1, 0, 0, 0).AddSeconds(timeCode);
             _xCode = data[4];

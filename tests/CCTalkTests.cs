@@ -26,6 +26,10 @@ namespace CR5000ControlWPF.Tests
             Assert.Equal("CPI", cct.getManufacturer());
             Assert.Equal("XCC-S1-00-84", cct.getSoftwareRev());
             Assert.Equal(123456, cct.getSerialNumber());
+
+            // a reply that ends one byte into a third input report
+            device.productCode = new string('A', 124) + "Z";
+            Assert.Equal(device.productCode, cct.getProductID());
         }
 
         [Fact]
@@ -35,6 +39,10 @@ namespace CR5000ControlWPF.Tests
             CR5000Device.attached.Clear();
             Assert.Empty(HIDBrowseDevices.Browse());
             Assert.Null(clsCCTalkSupport.getDeviceBySerialNumber("CR5000-TEST01"));
+
+            HIDDevice unplugged = new HIDDevice();
+            Assert.False(unplugged.Open(new HIDDeviceInfo(device.devicePath, 0x106F, 0x000C, "CR5000", device.serialNumberHID, "")));
+            unplugged.Close();
         }
 
         [Fact]

@@ -67,9 +67,9 @@ namespace HID
             {
                 bool result = false;
 
-                if (_hcap.OutputReportByteLength > 0)
+                if (_hcap.InputReportByteLength > 0)
                 {
-                    byte[] _buf = new byte[(int)_hcap.OutputReportByteLength];
+                    byte[] _buf = new byte[(int)_hcap.InputReportByteLength];
 
                     if (!_rhdl.IsInvalid)
                     {
@@ -115,10 +115,13 @@ namespace HID
                                     break;
                                 case Libraries.WAIT_TIMEOUT:
                                     Libraries.CancelIo(_rhdl);
+                                    // Wait for the cancelled read to end before its buffers are freed
+                                    Libraries.GetOverlappedResult(_rhdl, lpOverlapped, out _bytesRead, true);
                                     result = false;
                                     break;
                                 default:
                                     Libraries.CancelIo(_rhdl);
+                                    Libraries.GetOverlappedResult(_rhdl, lpOverlapped, out _bytesRead, true);
                                     result = false;
                                     break;
                             }
@@ -177,9 +180,9 @@ namespace HID
             }
             private void releaseResources()
             {
-                _sfh.Close();
-                _whdl.Close();
-                _rhdl.Close();
+                _sfh?.Close();
+                _whdl?.Close();
+                _rhdl?.Close();
             }
             private void writeToLog(string stub, byte[] tx)
             {
@@ -305,7 +308,7 @@ namespace HID
                                             rx[a] = tmp[a - x];
                                     }
                                     x += _hcap.InputReportByteLength ; 
-                                } while (x < checkSum);
+                                } while ((x - packetCount) < checkSum + 5);
                                 handleCCTalkResponse(replyType, rx);
                                 complete = true;
                                 value = true;

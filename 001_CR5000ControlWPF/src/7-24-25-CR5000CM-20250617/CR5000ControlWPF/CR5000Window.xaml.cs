@@ -174,10 +174,12 @@ namespace CR5000ControlWPF
             else
             {
                 DeviceListWindow frm = new DeviceListWindow(getTitleAndVersion(true));
-                frm.ShowDialog();
+                bool selected = frm.ShowDialog().Value;
                 frm.Close();
                 frm = null;
-                initDisplay(false);
+                // No connection after pressing cancel - Shutdown the application
+                if (selected) initDisplay(false);
+                else Application.Current.Shutdown();
             }
         }
 
@@ -546,7 +548,7 @@ namespace CR5000ControlWPF
             value.values.Add(_cct.getPeripheralBootloader(peripheralTypes.CONTROLLER));
             value.values.Add(_cct.getCommsRevision());
             value.values.Add(_cct.getModifiedDate().ToString("dd-MMM-yyyy"));
-            value.values.Add(_cct.getRealTimeClock().ToString("dd-MMM-yyyy HH:mm:ss"));
+            value.values.Add(_cct.getRealTimeClock().ToString("dd-MMM-yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
             value.values.Add(displayCurrentStatus());
 
             return value;
@@ -735,7 +737,7 @@ namespace CR5000ControlWPF
 
                 DateTime dt = new DateTime(year, month.Month, date, hr, mn, sc);
                 DateTime secondLater = dt.AddSeconds(1);
-                lblRTC.Content = secondLater.ToString("dd-MMM-yyyy HH:mm:ss");
+                lblRTC.Content = secondLater.ToString("dd-MMM-yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
             }
         }
 
@@ -1951,7 +1953,8 @@ namespace CR5000ControlWPF
         /// </summary>
         private string displayCurrentStatus()
         {
-            lblDeviceStatus.MouseUp -= lblDeviceStatus_MouseUp;
+            // Called on the peripheral load worker: the label's handlers belong to the UI thread
+            Dispatcher.Invoke(() => lblDeviceStatus.MouseUp -= lblDeviceStatus_MouseUp);
             string returnStatus = string.Empty;
             ccTalkRetailFaultCode liveRetailerCCT = _cct.requestRetailFaultCode();
             if (liveRetailerCCT.xValue + liveRetailerCCT.yValue + liveRetailerCCT.zValue == 0)
@@ -1961,7 +1964,7 @@ namespace CR5000ControlWPF
                 if (nffContainsErrors(report))
                 {
                     returnStatus = "Non-fatal faults detected. Click here to view.";
-                    lblDeviceStatus.MouseUp += lblDeviceStatus_MouseUp;
+                    Dispatcher.Invoke(() => lblDeviceStatus.MouseUp += lblDeviceStatus_MouseUp);
                 }
                 else returnStatus = "OK";
             }

@@ -56,7 +56,7 @@ namespace CR5000ControlWPF
 					{
 						if (s.Length > 11)
 						{
-							if (s.IndexOf("000") < 0)
+							if (Path.GetFileName(s).IndexOf("000") < 0)
 							{
 								results.Add(new coinSpec(Path.GetFileName(s).ToUpper(), getIssueFromFile(s)));
 							}
@@ -218,9 +218,10 @@ namespace CR5000ControlWPF
 
 		private void updateCoinSpec(ccTalk.peripheralAddress addr, int position, string coinSpecFileName, string specFolder, string reasonForUpdate)
 		{
-			if (_cct.deleteCoinSpec(position))
+			ccTalk.clsCCTalk peripheral = new ccTalk.clsCCTalk(_cct.device, (int)addr);
+			if (peripheral.deleteCoinSpec(position))
 			{
-				ccTalk.coinProgrammingResponse cpr = _cct.programCoinSpecNew(Path.Combine(specFolder, coinSpecFileName), position, false);
+				ccTalk.coinProgrammingResponse cpr = peripheral.programCoinSpecNew(Path.Combine(specFolder, coinSpecFileName), position, false);
 				if (cpr == ccTalk.coinProgrammingResponse.OK)
 				{
 					reportDirectProgress(createBGWTaskEntry(string.Format("Programmed coin spec {0} into {1} as it was {2}", coinSpecFileName.Substring(0, 6), getPeripheralDescription(addr), reasonForUpdate), scriptTaskResult.pass, true));
@@ -257,7 +258,7 @@ namespace CR5000ControlWPF
 			{
 				if (_cct.getCoinID(i + 1, addr) != "......")
 				{
-					if (deleteCoinSpec(i + 1))
+					if (new ccTalk.clsCCTalk(_cct.device, (int)addr).deleteCoinSpec(i + 1))
 					{
 						retVal = true;
 					}

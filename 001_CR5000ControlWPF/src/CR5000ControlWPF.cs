@@ -87,8 +87,10 @@ namespace CR5000ControlWPF {
             _productName = ProductName;
             AssignProductStyle();
             initComms();
-            for (int coinIndex = 0; coinIndex < 32; coinIndex++) {
-                _mcl.Add(_cct.requestMasterCoinListID(coinIndex + 1));
+            if (_cct != null) {
+                for (int coinIndex = 0; coinIndex < 32; coinIndex++) {
+                    _mcl.Add(_cct.requestMasterCoinListID(coinIndex + 1));
+                }
             }
             txtCost.Text = string.Empty;
         }
@@ -155,7 +157,11 @@ namespace CR5000ControlWPF {
                 if (deviceInfo != null) {
                     HID.HIDDevice device = new HID.HIDDevice();
                     if (device.Open(deviceInfo)) {
+                        // Release the connection this one replaces
+                        if (_cct != null) _cct.device.Close();
                         _cct = new ccTalk.clsCCTalk(device);
+                    } else {
+                        _err.Add("Could not open CR5000 connection.");
                     }
                 } else {
                     _err.Add("Could not connect to CR5000. (Could not find HID)");
@@ -206,6 +212,8 @@ namespace CR5000ControlWPF {
         }
 
         private void beginProcess() {
+            // A transaction is already running
+            if (_tmr != null && _tmr.IsEnabled) return;
             brdPurgeOptions.Visibility = System.Windows.Visibility.Hidden;
             _tgt = 0;
             _chg = 0;
@@ -505,6 +513,11 @@ namespace CR5000ControlWPF {
         }
 
         private void Window_Loaded(object sender, System.Windows.RoutedEventArgs e) {
+            if (_cct == null) {
+                System.Windows.MessageBox.Show(string.Join(" ", _err), Title);
+                Close();
+                return;
+            }
             if (_cct.isPeripheralDeviceFitted(ccTalk.peripheralTypes.DENOMINATOR_2)) chkPurgeCashbox.Visibility = System.Windows.Visibility.Visible;
             if (_cct.isPeripheralDeviceFitted(ccTalk.peripheralTypes.HOPPER_1)) chkPurgeHopper1.Visibility = System.Windows.Visibility.Visible;
             if (_cct.isPeripheralDeviceFitted(ccTalk.peripheralTypes.HOPPER_2)) chkPurgeHopper2.Visibility = System.Windows.Visibility.Visible;
@@ -580,9 +593,12 @@ namespace CR5000ControlWPF {
         private void monitorBulkFill(object sender, System.ComponentModel.DoWorkEventArgs e) {
             System.DateTime started = System.DateTime.Now;
             bool running;
+            bool hasStarted = false;
+            // The loader usually starts about 5 seconds after bulk mode ends, then runs up to 2.5 minutes
             do {
                 ccTalk.ccTalkActivityRegister register = _cct.getActivityRegister();
-                running = register.internalOperationExecuting && (System.DateTime.Now - started).TotalSeconds < 15d;
+                hasStarted = hasStarted || register.internalOperationExecuting;
+                running = register.internalOperationExecuting ? (System.DateTime.Now - started).TotalSeconds < 150d : !hasStarted && (System.DateTime.Now - started).TotalSeconds < 15d;
             } while (running);
         }
 

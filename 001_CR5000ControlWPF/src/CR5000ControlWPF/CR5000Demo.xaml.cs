@@ -37,8 +37,9 @@ namespace CR5000ControlWPF
             this.KeyDown += onButtonPress;
             initComms();
             
-            for (int ii = 0; ii < 32; ii++)
-                _mcl.Add(_cct.requestMasterCoinListID(ii + 1));
+            if (_cct != null)
+                for (int ii = 0; ii < 32; ii++)
+                    _mcl.Add(_cct.requestMasterCoinListID(ii + 1));
 
             lblCost.Content = string.Empty;
         }
@@ -61,7 +62,13 @@ namespace CR5000ControlWPF
                 if (info != null)
                 {
                     HID.HIDDevice newDevice = new HID.HIDDevice();
-                    if (newDevice.Open(info)) _cct = new ccTalk.clsCCTalk(newDevice);
+                    if (newDevice.Open(info))
+                    {
+                        // Release the connection this one replaces
+                        if (_cct != null) _cct.device.Close();
+                        _cct = new ccTalk.clsCCTalk(newDevice);
+                    }
+                    else _err.Add("Could not open CR5000 connection.");
                 }
                 else
                 {
@@ -165,7 +172,7 @@ namespace CR5000ControlWPF
                     handleButtonPress(9);
                     break;
                 case Key.Return:
-                    beginProcess();
+                    btnProcess_Click(sender, e);
                     break;
             }
 
@@ -211,6 +218,9 @@ namespace CR5000ControlWPF
 
         private void beginProcess()
         {
+            // A transaction is already running
+            if (_tmr != null && _tmr.IsEnabled) return;
+
             brdPurgeOptions.Visibility = Visibility.Hidden;
             _tgt = 0;
             _chg = 0;
@@ -691,6 +701,13 @@ namespace CR5000ControlWPF
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
+            if (_cct == null)
+            {
+                MessageBox.Show(string.Join(" ", _err), Title);
+                Close();
+                return;
+            }
+
             if (Properties.Settings.Default.TransactionMode == "A")
                 radModeA.IsChecked = true;
             else
@@ -876,6 +893,7 @@ namespace CR5000ControlWPF
         {
             DateTime timeToStop = DateTime.Now;
             bool isBusy = false;
+            bool hasStarted = false;
 
             // Bulk fill empty can take upto 2.5mins, so have to wait until its finished...
             do
@@ -883,9 +901,12 @@ namespace CR5000ControlWPF
                 ccTalkActivityRegister register = _cct.getActivityRegister();
 
                 if (register.internalOperationExecuting)
-                    isBusy = ((DateTime.Now - timeToStop).TotalSeconds < 15);
+                {
+                    hasStarted = true;
+                    isBusy = ((DateTime.Now - timeToStop).TotalSeconds < 150);
+                }
                 else
-                    isBusy = false;
+                    isBusy = !hasStarted && ((DateTime.Now - timeToStop).TotalSeconds < 15);
 
                 // Monitor the activity register for signs of life. Usually takes about 5 seconds
                 // for the loader to start when bulk mode falls over

@@ -373,6 +373,9 @@ namespace CR5000ControlWPF
                         if (_cct.sendPoll())
                         {
                             setConnectedImage(true);
+                            // The master coin list is missing if the first poll failed
+                            if (_mcl.Count == 0)
+                                buildMasterCoinList();
                             ccTalk.ccTalkActivityRegister cta = _cct.getActivityRegister();
                             if (!cta.faultCondition && !cta.activeCashboxBeltRunning && !cta.transferBeltRunning && !cta.internalOperationExecuting)
                             {
@@ -426,7 +429,8 @@ namespace CR5000ControlWPF
                 displayLevelSensor(lblLSMid, pti.LevelSensorMid, 1300);
                 displayLevelSensor(lblLSHi, pti.LevelSensorHigh, 1900);
 
-                if (!e.Cancelled)
+                // A possible bridge stops the test as Stop does
+                if (!e.Cancelled && _lot <= 4)
                 {
                     if (chkMotorTemp.IsChecked == true)
                         initMotorTemp(pti);
@@ -861,7 +865,7 @@ namespace CR5000ControlWPF
 
         private void btnBulk_Click(object sender, RoutedEventArgs e)
         {
-            if (_cct.sendPoll())
+            if (_cct != null && _cct.sendPoll())
             {
                 if (lblBulkBtn.Content.ToString().ToLower() == "bulk fill on")
                 {
@@ -898,8 +902,13 @@ namespace CR5000ControlWPF
                 _ctr = 0;
                 _plfn = buildNewPrimeFilePath();
                 radLogOn.IsEnabled = radLogOff.IsEnabled = radAppendYes.IsEnabled = radAppendNo.IsEnabled = false;
-                _lmt = int.Parse(txtCycles.Text);
-                startRecycling();
+                if (int.TryParse(txtCycles.Text, out _lmt))
+                    startRecycling();
+                else
+                {
+                    radLogOn.IsEnabled = radLogOff.IsEnabled = radAppendYes.IsEnabled = radAppendNo.IsEnabled = true;
+                    lblStatus.Content = "Error: #cycles is not a number";
+                }
             }
             else
                 lblStatus.Content = "CR5000 not connected";
@@ -929,7 +938,7 @@ namespace CR5000ControlWPF
             pti.totalDumpedValue = 0;
             for (int _i = 0; _i < 6; _i++)
             {
-                if (pti.magazineContent[_i] == pti.magazineOut[_i] && pti.magazineContent[_i] != 0)
+                if (pti.magazineContent[_i] == pti.magazineOut[_i] && pti.magazineContent[_i] > 0 && pti.magazineContent[_i] <= pti.masterCoinList.Count)
                 {
                     sb.Append(string.Format("{0},", pti.masterCoinList[pti.magazineOut[_i] - 1].description));
                     pti.totalDumpedValue += pti.masterCoinList[pti.magazineOut[_i] - 1].coinValue;

@@ -56,6 +56,7 @@ namespace CR5000ControlWPF
                 lblStatus.Text = string.Empty;
                 foreach (string s in _err)
                     lblStatus.Text += string.Format(" {0}", s);
+                btnProgram.IsEnabled = false;
             }
             else
                 lblStatus.Text = "Ready";
@@ -120,7 +121,7 @@ namespace CR5000ControlWPF
 
                         for (int i = 1; i < 5; i++)
                         {
-                            if (i > currentIndex.coinIDs.Count ||
+                            if (i > currentIndex.coinIDs.Count || _cct == null ||
                                 !_cct.isPeripheralDeviceFitted(getHopperFromIndex(i)))
                                 ((StackPanel)FindName(string.Format("spHpr{0:D2}", i))).Visibility = Visibility.Collapsed;
                             else
@@ -334,7 +335,9 @@ namespace CR5000ControlWPF
                 _curCombo = ((ComboBox)FindName(string.Format("cmbCh{0:D2}", i)));
                 if (_curCombo != null)
                 {
-                    if (_curCombo.SelectedValue.ToString().ToUpper() == "[EMPTY]")
+                    if (_curCombo.SelectedValue == null)
+                        _io.Add(string.Empty);
+                    else if (_curCombo.SelectedValue.ToString().ToUpper() == "[EMPTY]")
                         _io.Add(string.Empty);
                     else
                         _io.Add(_curCombo.SelectedValue.ToString());
@@ -604,7 +607,7 @@ namespace CR5000ControlWPF
 
             for (int i = 1; i < 17; i++)
             {
-                if (((ComboBox)FindName(string.Format("cmbCh{0:D2}", i))).SelectedItem.ToString().Length == 0)
+                if (Convert.ToString(((ComboBox)FindName(string.Format("cmbCh{0:D2}", i))).SelectedItem).Length == 0)
                     _err += string.Format("You have not assigned a value for coin {0:D2}. ", i);
             }
 
@@ -614,7 +617,7 @@ namespace CR5000ControlWPF
                 {
                     _occurs = 0;
                     ComboBox _curHopper = (ComboBox)FindName(string.Format("cmbHpr{0:D2}", i));
-                    _usedList.Add(_curHopper.SelectedItem.ToString().Trim());
+                    _usedList.Add(Convert.ToString(_curHopper.SelectedItem).Trim());
 
                     if (_usedList[_usedList.Count -1].Length == 0)
                         _err += string.Format("You have not assigned a value for hopper {0:D2}. ", i);

@@ -32,7 +32,7 @@ namespace CR5000ControlWPF
 			this.KeyDown += onButtonPress;
 			initComms();
 			//get masters
-			for (int a = 0; a < 32; a++) _mcl.Add(_cct.requestMasterCoinListID(a + 1)); //assuming the same masters are in all M32s
+			if (_cct != null) for (int a = 0; a < 32; a++) _mcl.Add(_cct.requestMasterCoinListID(a + 1)); //assuming the same masters are in all M32s
 			txtCost.Text = string.Empty;
 		}
 
@@ -45,7 +45,12 @@ namespace CR5000ControlWPF
 				if (di != null)
 				{
 					HID.HIDDevice hd = new HID.HIDDevice();
-					if (hd.Open(di)) _cct = new ccTalk.clsCCTalk(hd);
+					if (hd.Open(di))
+					{
+						if (_cct != null) _cct.device.Close(); //release the connection this one replaces
+						_cct = new ccTalk.clsCCTalk(hd);
+					}
+					else _err.Add("Could not open CR5000 connection.");
 				}
 				else
 				{
@@ -145,7 +150,7 @@ namespace CR5000ControlWPF
 					handleButtonPress(9);
 					break;
 				case System.Windows.Input.Key.Return:
-					beginProcess();
+					btnProcess_Click(sender, e);
 					break;
 			}
 
@@ -189,6 +194,7 @@ namespace CR5000ControlWPF
 
 		private void beginProcess()
 		{
+			if (_tmr != null && _tmr.IsEnabled) return; //a transaction is already running
 			brdPurgeOptions.Visibility = Visibility.Hidden; //hide purge options
 
 			_tgt = 0;
@@ -561,6 +567,7 @@ namespace CR5000ControlWPF
 
 		private void Window_Loaded(object sender, RoutedEventArgs e)
 		{
+			if (_cct == null) { MessageBox.Show(string.Join(" ", _err), Title); Close(); return; }
 			if (Properties.Settings.Default.TransactionMode == "A") radModeA.IsChecked = true; else radModeB.IsChecked = true;
 
 			//show purge hoppers/cashbox buttons if module is plugged in
@@ -715,10 +722,12 @@ namespace CR5000ControlWPF
 		private void monitorBulkFill(object sender, DoWorkEventArgs e)
 		{
 			DateTime safetyTimer = DateTime.Now;
+			bool hasStarted = false; //the loader usually starts about 5 seconds after bulk mode ends, then runs up to 2.5 mins
 			do
 			{
 				ccTalk.ccTalkActivityRegister _activity = _cct.getActivityRegister();
-				if (_activity.internalOperationExecuting && (DateTime.Now - safetyTimer).TotalSeconds < 15.0)
+				if (_activity.internalOperationExecuting) hasStarted = true;
+				if (_activity.internalOperationExecuting ? (DateTime.Now - safetyTimer).TotalSeconds < 150.0 : !hasStarted && (DateTime.Now - safetyTimer).TotalSeconds < 15.0)
 					continue;
 				break;
 			} while (true);

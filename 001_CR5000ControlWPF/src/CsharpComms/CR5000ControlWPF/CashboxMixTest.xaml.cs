@@ -338,6 +338,9 @@ namespace CR5000ControlWPF
 						if (_cct.sendPoll())
 						{
 							setConnectedImage(true);
+							//4a the master coin list is missing if the first poll failed
+							if (_mcl.Count == 0)
+								buildMasterCoinList();
 							ccTalkActivityRegister reg = _cct.getActivityRegister();
 							//5 Check for machine error
 							//6 Check for idle status only, we don't care about magazine/dirtytray here because we prime.
@@ -781,6 +784,7 @@ namespace CR5000ControlWPF
 						lblBulkBtn.Content = "Bulk Fill ON";
 						_bgw = new BackgroundWorker();
 						_bgw.DoWork += new DoWorkEventHandler(monitorBulkFill);
+						_bgw.WorkerSupportsCancellation = true;
 						_bgw.RunWorkerCompleted += new RunWorkerCompletedEventHandler(finishBulkFill);
 						_bgw.RunWorkerAsync();
 					}
@@ -803,8 +807,13 @@ namespace CR5000ControlWPF
 				_ctr = 0;
 				_plfn = buildNewPrimeFilePath();
 				radLogOn.IsEnabled = radLogOff.IsEnabled = radAppendYes.IsEnabled = radAppendNo.IsEnabled = false;
-				_lmt = int.Parse(txtCycles.Text);
-				startRecycling();
+				if (int.TryParse(txtCycles.Text, out _lmt))
+					startRecycling();
+				else
+				{
+					radLogOn.IsEnabled = radLogOff.IsEnabled = radAppendYes.IsEnabled = radAppendNo.IsEnabled = true;
+					lblStatus.Content = "Error: #cycles is not a number";
+				}
 			}
 			else
 				lblStatus.Content = "CR5000 not connected";

@@ -177,6 +177,8 @@ namespace CR5000ControlWPF
 
                             if (!ignoreTimer)
                             {
+                                // Turn off the LED still waiting on the previous timer
+                                LEDOff(_off, EventArgs.Empty);
                                 _ledOff = new FrontPanelLedDescriptor(gradStop1, gradStop2, gradStop3, newColor, led, checkedBox);
                                 _off = new DispatcherTimer();
                                 _off.Tick += new EventHandler(LEDOff);

@@ -303,7 +303,7 @@ namespace CR5000ControlWPF
             if (cct.isPeripheralDeviceFitted(peripheralTypes.DENOMINATOR_1)) serial = "Chassis " + cct.getPeripheralSerialNumber(peripheralTypes.DENOMINATOR_1).ToString();
             else serial = "Controller " + cct.getSerialNumber().ToString();
 
-            return string.Format("{0} Memory Pack {1} {2}", DateTime.Now.ToString("yyyyMMdd hhmm"), serial, _productName);
+            return string.Format("{0} Memory Pack {1} {2}", DateTime.Now.ToString("yyyyMMdd HHmmss"), serial, _productName);
         }
 
         /// <summary>
@@ -365,6 +365,13 @@ namespace CR5000ControlWPF
         /// <param name="e"></param>
         void collectResults_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                this.grdBlind.Visibility = Visibility.Hidden;
+                DisplayCompletedMessage(e.Error.Message, false);
+                return;
+            }
+
             if (!Directory.Exists(this.folderpath)) { Directory.CreateDirectory(this.folderpath); }
             string exportFolder = Path.Combine(folderpath, foldersub);
 
@@ -499,7 +506,7 @@ namespace CR5000ControlWPF
 
         private void Button_Click(object sender, RoutedEventArgs e)
         {
-            collectResults();
+            if (this.cct != null) collectResults();
         }
 
         /// <summary>

@@ -35,11 +35,19 @@ namespace CR5000ControlWPF
                     {
                         _cct = new clsCCTalk(dev);
                     }
+                    else
+                    {
+                        _err.Add(string.Format("Could not open {0} connection.", _productName));
+                    }
                 }
                 else
                 {
                     _err.Add(string.Format("Could not connect to {0}. (Could not find HID)", _productName));
                 }
+            }
+            else
+            {
+                _err.Add(string.Format("Could not connect to {0}. (No HID)", _productName));
             }
         }
 
@@ -213,7 +221,7 @@ namespace CR5000ControlWPF
 
         private void displaySelfHealingReport(object sender, RunWorkerCompletedEventArgs e)
         {
-            List<string> lb = (List<string>)e.Result;
+            List<string> lb = e.Error == null ? (List<string>)e.Result : new List<string> { e.Error.Message };
 
             lstSelfHeal.Items.Clear();
             if (lb.Count == 0)
@@ -232,7 +240,7 @@ namespace CR5000ControlWPF
 
         private void displayCleaningReport(object sender, RunWorkerCompletedEventArgs e)
         {
-            List<string> lb = (List<string>)e.Result;
+            List<string> lb = e.Error == null ? (List<string>)e.Result : new List<string> { e.Error.Message };
 
             lstClean.Items.Clear();
             if (lb.Count == 0)
@@ -251,7 +259,7 @@ namespace CR5000ControlWPF
 
         private void displayReplacementPartReport(object sender, RunWorkerCompletedEventArgs e)
         {
-            List<string> lb = (List<string>)e.Result;
+            List<string> lb = e.Error == null ? (List<string>)e.Result : new List<string> { e.Error.Message };
 
             lstPartRep.Items.Clear();
             if (lb.Count == 0)
@@ -284,6 +292,12 @@ namespace CR5000ControlWPF
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
+            if (_cct == null)
+            {
+                MessageBox.Show(string.Join(" ", _err), Title);
+                Close();
+                return;
+            }
             beginSelfHealingReports();
         }
     }

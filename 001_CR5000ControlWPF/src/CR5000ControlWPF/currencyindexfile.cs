@@ -58,6 +58,8 @@ namespace CR5000ControlWPF
                         {
                             if ((rln.Substring(0, 1) == "[") && (rln.Substring(rln.Length - 1, 1) == "]"))
                             {
+                                // a section header ends the section before it
+                                isHopper = isIssue = false;
                                 if (rln.Length > 8)
                                     isHopper = (rln.Substring(1, 7).ToLower() == "hoppers");
                                 else

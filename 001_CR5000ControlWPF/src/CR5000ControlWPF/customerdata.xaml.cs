@@ -79,7 +79,13 @@ namespace CR5000ControlWPF
 
         private void readCustomerData_Complete(object sender, RunWorkerCompletedEventArgs e)
         {
-            List<string> cid = (List<string>)e.Result;
+            List<string> cid = e.Error == null ? (List<string>)e.Result : new List<string>();
+            if (cid.Count == 0)
+            {
+                // Nothing was read: keep the device's data from being overwritten with blanks
+                btnUpdate.IsEnabled = false;
+                MessageBox.Show(e.Error != null ? e.Error.Message : "Could not read the customer data.", Title);
+            }
             if (cid.Count > 0) txtRet.Text = cid[0];
             if (cid.Count > 1) txtCName.Text = cid[1];
             if (cid.Count > 2) txtCSN.Text = cid[2];

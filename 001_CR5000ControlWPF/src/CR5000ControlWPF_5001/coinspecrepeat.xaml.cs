@@ -402,6 +402,8 @@ namespace CR5000ControlWPF
 
         private void scriptLoopCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+                lblStatus.Content = $"Test stopped: {e.Error.Message}";
             _bgw = null;
         }
 
@@ -444,7 +446,7 @@ namespace CR5000ControlWPF
         {
             bool retVal = true;
 
-            appendToLog($"{Environment.NewLine}Test {testIndex} : Start programming with {config.coinIDs[0].Substring(0,2)}");
+            appendToLog($"{Environment.NewLine}Test {testIndex} : Start programming with {config.coinIDs[0].PadRight(2).Substring(0, 2)}");
 
             /* Delete all coinspecs */
             if (!deleteExistingCoinSpecs())
@@ -475,7 +477,7 @@ namespace CR5000ControlWPF
                 if (!updateCoinMacro(config.coinMacroPath))
                 {
                     retVal = false;
-                    appendToLog($"Failed to update coin macro file {new FileInfo(config.coinMacroPath).Name}.");
+                    appendToLog($"Failed to update coin macro file {Path.GetFileName(config.coinMacroPath)}.");
                 }
             }
 
@@ -605,7 +607,7 @@ namespace CR5000ControlWPF
                 appendToLog($"{fc.xValue:D3} {fc.yValue:D3} {fc.zValue:D3} {fc.translateFaultCode(Properties.Resources.xyzFaultCodes)}");
             }
 
-            appendToLog($"Test {testIndex} : Completed programming with {config.coinIDs[0].Substring(0, 2)}{Environment.NewLine}");
+            appendToLog($"Test {testIndex} : Completed programming with {config.coinIDs[0].PadRight(2).Substring(0, 2)}{Environment.NewLine}");
             return retVal;
         }
 
@@ -618,14 +620,14 @@ namespace CR5000ControlWPF
             coinspecs.Add(buildTestConfig(2, folderpath2));
 
             /* save last config */
-            Properties.Settings.Default.lastC1H1 = cmbC1H1.SelectedItem.ToString();
-            Properties.Settings.Default.lastC1H2 = cmbC1H2.SelectedItem.ToString();
-            Properties.Settings.Default.lastC1H3 = cmbC1H3.SelectedItem.ToString();
-            Properties.Settings.Default.lastC1H4 = cmbC1H4.SelectedItem.ToString();
-            Properties.Settings.Default.lastC2H1 = cmbC2H1.SelectedItem.ToString();
-            Properties.Settings.Default.lastC2H2 = cmbC2H2.SelectedItem.ToString();
-            Properties.Settings.Default.lastC2H3 = cmbC2H3.SelectedItem.ToString();
-            Properties.Settings.Default.lastC2H4 = cmbC2H4.SelectedItem.ToString();
+            Properties.Settings.Default.lastC1H1 = Convert.ToString(cmbC1H1.SelectedItem);
+            Properties.Settings.Default.lastC1H2 = Convert.ToString(cmbC1H2.SelectedItem);
+            Properties.Settings.Default.lastC1H3 = Convert.ToString(cmbC1H3.SelectedItem);
+            Properties.Settings.Default.lastC1H4 = Convert.ToString(cmbC1H4.SelectedItem);
+            Properties.Settings.Default.lastC2H1 = Convert.ToString(cmbC2H1.SelectedItem);
+            Properties.Settings.Default.lastC2H2 = Convert.ToString(cmbC2H2.SelectedItem);
+            Properties.Settings.Default.lastC2H3 = Convert.ToString(cmbC2H3.SelectedItem);
+            Properties.Settings.Default.lastC2H4 = Convert.ToString(cmbC2H4.SelectedItem);
             Properties.Settings.Default.Save();
 
 
@@ -672,10 +674,10 @@ namespace CR5000ControlWPF
             }
 
             List<string> hoppers = new List<string>();
-            hoppers.Add(((ComboBox)this.FindName($"cmbC{configID}H1")).SelectedItem.ToString());
-            hoppers.Add(((ComboBox)this.FindName($"cmbC{configID}H2")).SelectedItem.ToString());
-            hoppers.Add(((ComboBox)this.FindName($"cmbC{configID}H3")).SelectedItem.ToString());
-            hoppers.Add(((ComboBox)this.FindName($"cmbC{configID}H4")).SelectedItem.ToString());
+            hoppers.Add(Convert.ToString(((ComboBox)this.FindName($"cmbC{configID}H1")).SelectedItem));
+            hoppers.Add(Convert.ToString(((ComboBox)this.FindName($"cmbC{configID}H2")).SelectedItem));
+            hoppers.Add(Convert.ToString(((ComboBox)this.FindName($"cmbC{configID}H3")).SelectedItem));
+            hoppers.Add(Convert.ToString(((ComboBox)this.FindName($"cmbC{configID}H4")).SelectedItem));
 
             return new CoinSpecLoopData(filepaths, macropath, hoppers);
         }
@@ -697,11 +699,9 @@ namespace CR5000ControlWPF
 
         private void btnStop_Click(object sender, RoutedEventArgs e)
         {
+            // The worker is released by scriptLoopCompleted once its running test has finished
             if (_bgw != null)
-            {
                 _bgw.CancelAsync();
-                _bgw = null;
-            }
         }
 
         private void appendToLog(string text)

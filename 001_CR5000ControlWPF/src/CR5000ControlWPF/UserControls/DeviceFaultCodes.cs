@@ -43,6 +43,7 @@ namespace CR5000ControlWPF
                 {
                     HID.HIDDevice hDevice = new HID.HIDDevice();
                     if (hDevice.Open(DI)) _cct = new clsCCTalk(hDevice);
+                    else this._err.Add(string.Format("Could not open {0} connection.", this._productName));
                 }
                 else
                 {
@@ -97,8 +98,13 @@ namespace CR5000ControlWPF
                 if (this._cct.sendPoll())
                 {
                     this.refreshFaults();
+                    return;
                 }
+                this._err.Add(string.Format("{0} did not respond to poll.", this._productName));
             }
+            // Not connected: show why and release the window
+            this.tbRecent.Text = string.Join(" ", this._err);
+            this.grdBlind.Visibility = System.Windows.Visibility.Hidden;
         }
 
         private void refreshFaults()
@@ -135,6 +141,12 @@ namespace CR5000ControlWPF
 
         private void displayFaultsComplete(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                this.tbRecent.Text = e.Error.Message;
+                this.grdBlind.Visibility = System.Windows.Visibility.Hidden;
+                return;
+            }
             DisplayFaultsArgs result = (DisplayFaultsArgs)e.Result;
             this.tbRecent.Text = result.mostRecent;
             int idx = 1;

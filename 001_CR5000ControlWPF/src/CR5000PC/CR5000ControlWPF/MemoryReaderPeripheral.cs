@@ -34,7 +34,7 @@ namespace CR5000ControlWPF
         public MemoryReaderPeripheral(peripheralTypes PeripheralType, byte[] Memory, bool Requested, bool IsFitted)
         {
             type = PeripheralType;
-            IsFitted = true;
+            this.IsFitted = true;
             memory = Memory;
             requested = Requested;
             fitted = IsFitted;

@@ -67,6 +67,10 @@ namespace CR5000ControlWPF
                         //Add our event handler
                         _cct.ProgramProgressEvent += new clsCCTalk.ProgramProgressHandler(_cct_ProgramProgressEvent);
                     }
+                    else
+                    {
+                        _err.Add("Could not open " + _productName + " connection.");
+                    }
                 
                 }
                 else
@@ -658,7 +662,7 @@ namespace CR5000ControlWPF
         
         private void ProgramFirmwareCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            if ((bool)e.Result)
+            if (e.Error == null && e.Result != null && (bool)e.Result)
             {
                 lblError.Content += "COMPLETED";
                 if (_lpf)
@@ -696,7 +700,7 @@ namespace CR5000ControlWPF
 
         private void ProgramCoinSpecCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            if (e.Result == null)
+            if (e.Error != null || e.Result == null)
             {
                 lblError.Content = "FAILED";
                 DialogResult = false;

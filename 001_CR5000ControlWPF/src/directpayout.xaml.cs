@@ -43,8 +43,9 @@ namespace CR5000ControlWPF
             _productName = ProductName;
             AssignProductStyle();
             initComms();
-            for (int i = 0; i < 32; i++)
-                _mcl.Add(_cct.requestMasterCoinListID(i + 1));
+            if (_cct != null)
+                for (int i = 0; i < 32; i++)
+                    _mcl.Add(_cct.requestMasterCoinListID(i + 1));
         }
         // Initialise commications . . .
         private void initComms()
@@ -58,7 +59,13 @@ namespace CR5000ControlWPF
                     // Open HID 
                     HID.HIDDevice hIDDevice = new HID.HIDDevice();
                     if (hIDDevice.Open(hIDDeviceInformation))
+                    {
+                        // Release the connection this one replaces . . .
+                        if (_cct != null) _cct.device.Close();
                         _cct = new ccTalk.clsCCTalk(hIDDevice);
+                    }
+                    else
+                        _err.Add("Could not open CR5000 connection.");
                 }
                 else
                 {
@@ -76,6 +83,14 @@ namespace CR5000ControlWPF
         // Page is loaded  . . .
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
+            // No connection . . .
+            if (_cct == null)
+            {
+                MessageBox.Show(string.Join(" ", _err), Title);
+                Close();
+                return;
+            }
+
             // Talk to cashbox . . .
             _cct.sendPoll();
 
@@ -272,6 +287,8 @@ namespace CR5000ControlWPF
                     // Commence Dispense  . . .
                     if (_cct.dispenseFromHoppers(hopperNumberAndLevelList.ToArray()))
                         _bgw.RunWorkerAsync();
+                    else
+                        grdBlind.Visibility = Visibility.Hidden;
                 }
                 else
                     prepareMagazineOut();
@@ -359,6 +376,8 @@ namespace CR5000ControlWPF
 
             if (_cct.dispenseFromMagazine(magazineNumberAndLevel))
                 _bgw.RunWorkerAsync();
+            else
+                grdBlind.Visibility = Visibility.Hidden;
 
         }
         // Magazine Payout Completed . . .

@@ -544,7 +544,8 @@ namespace CR5000ControlWPF
             if (bDeviceIsFitted)
             {
                 string sCurrentVersion = _cct.getPeripheralFirmware((peripheralTypes)deviceID);
-                while(sCurrentVersion=="")
+                DateTime maxTime = DateTime.Now.AddSeconds(__INIT_MAX_SECONDS);
+                while(sCurrentVersion=="" && DateTime.Now < maxTime)
                 {
                     System.Threading.Thread.Sleep(500);
                     sCurrentVersion = _cct.getPeripheralFirmware((peripheralTypes)deviceID);

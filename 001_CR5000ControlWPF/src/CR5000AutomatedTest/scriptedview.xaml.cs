@@ -220,7 +220,7 @@ namespace CR5000ControlWPF
                 {
                     //need to wait, as money out process may still be dispensing
                     dispensingCoins = waitForTransferChamberToStop(__POST_PAYOUT_TIMEOUT);
-                    dispensingCoins = waitForCashboxBeltStop(__PRIME_CASHBOX_TIMEOUT);
+                    dispensingCoins &= waitForCashboxBeltStop(__PRIME_CASHBOX_TIMEOUT);
 
                     int[] CashBoxBalances = GetCashboxBalances();
                     reportDirectProgress(createBGWTaskEntry("Purging Cashbox", scriptTaskResult.not_applicable, true));

@@ -298,7 +298,7 @@ namespace CR5000ControlWPF
             reportDirectProgress(createBGWTaskEntry("Checking controller bootloader version.", scriptTaskResult.not_applicable));
             string controllerBootloader = _cct.getPeripheralBootloader(ccTalk.peripheralTypes.CONTROLLER);
 
-            if (controllerBootloader.Substring(4, 1).ToUpper() == "B")
+            if (controllerBootloader.Length > 11 && controllerBootloader.Substring(4, 1).ToUpper() == "B")
             {
                 int ctrlFirmwareNum = 0;
                 bool upgradeStillGood = false;
@@ -350,7 +350,10 @@ namespace CR5000ControlWPF
                             }
                         }
                         else
+                        {
                             reportDirectProgress(createBGWTaskEntry("Unable to determine current controller application firmware. Cannot proceed with bootloader update.", scriptTaskResult.fail));
+                            upgradeStillGood = false;
+                        }
                     }
                     else
                         reportDirectProgress(createBGWTaskEntry("Controller application firmware not installed.", scriptTaskResult.not_applicable));
@@ -390,8 +393,9 @@ namespace CR5000ControlWPF
             bool bootOK = false;
 
             string currentFirmware = _cct.getPeripheralFirmware(ccTalk.peripheralTypes.CONTROLLER);
+            DateTime maxTime = DateTime.Now.AddSeconds(__INIT_MAX_SECONDS);
 
-            while (currentFirmware == string.Empty)
+            while (currentFirmware == string.Empty && DateTime.Now < maxTime)
             {
                 Thread.Sleep(500);
                 currentFirmware = _cct.getPeripheralFirmware(ccTalk.peripheralTypes.CONTROLLER);
@@ -430,8 +434,9 @@ namespace CR5000ControlWPF
         {
             bool bootOK = false;
             string currentFirmware = _cct.getPeripheralBootloader(ccTalk.peripheralTypes.CONTROLLER);
+            DateTime maxTime = DateTime.Now.AddSeconds(__INIT_MAX_SECONDS);
 
-            while (currentFirmware == string.Empty)
+            while (currentFirmware == string.Empty && DateTime.Now < maxTime)
             {
                 Thread.Sleep(500);
                 currentFirmware = _cct.getPeripheralBootloader(ccTalk.peripheralTypes.CONTROLLER);

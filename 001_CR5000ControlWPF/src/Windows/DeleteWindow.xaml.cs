@@ -44,6 +44,7 @@ namespace CR5000ControlWPF
             }
 
             lblConfirm.Content = string.Format("Are you sure you want to delete the coin spec in channel {0:D2}?", _chn);
+            Closed += delegate { if (_cct != null) _cct.device.Close(); };
 
             if (_err.Count > 0)
             {

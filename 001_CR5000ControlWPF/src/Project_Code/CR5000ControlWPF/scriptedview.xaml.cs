@@ -87,7 +87,7 @@ namespace CR5000ControlWPF
                     if (t.coinQuantity > 0)
                         tmp += string.Format("{0} x {1}, ", t.coinQuantity, t.coinID);
                 }
-                txtCoinsToInsert.Text = tmp.Substring(0, tmp.Length - 2);
+                txtCoinsToInsert.Text = tmp.Length > 0 ? tmp.Substring(0, tmp.Length - 2) : tmp;
 
             	switch (Convert.ToInt32(message.Substring(3, 1)))
                 {
@@ -116,7 +116,7 @@ namespace CR5000ControlWPF
                 List<statusMessage> taskList = new List<statusMessage>();
 
                 /*For each node at the level, do something depending on the element name...*/
-                foreach (XmlElement x in parentElement)
+                foreach (XmlElement x in parentElement.SelectNodes("*"))
                 {                    
                     /*Only continue if a cancellation hasn't been requested...*/
                     if (!(_bgw.CancellationPending))

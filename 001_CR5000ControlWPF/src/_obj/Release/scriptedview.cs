@@ -174,6 +174,7 @@ namespace CR5000ControlWPF {
                 if (l_di != null) {
                     HID.HIDDevice l_hd = new HID.HIDDevice();
                     if (l_hd.Open(l_di)) {
+                        if (_cct != null) _cct.device.Close(); // Release the connection this one replaces
                         _cct = new ccTalk.clsCCTalk(l_hd);
                         if (displayResult) createTaskEntry($"{_productName} Connected", scriptTaskResult.pass);
                         _result = true;
@@ -279,7 +280,11 @@ namespace CR5000ControlWPF {
             if (_bgw != null) {
                 if (_bgw.IsBusy) {
                     _bgw.CancelAsync();
-                    while (_bgw.IsBusy) System.Threading.Thread.Sleep(200);
+                    while (_bgw.IsBusy) {
+                        // The worker's completion, which clears IsBusy, runs on this thread: let it through
+                        Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new System.Action(delegate { }));
+                        System.Threading.Thread.Sleep(200);
+                    }
                 }
             }
 
@@ -349,7 +354,11 @@ namespace CR5000ControlWPF {
             if (_bgw != null) {
                 if (_bgw.IsBusy) {
                     _bgw.CancelAsync();
-                    while (_bgw.IsBusy) System.Threading.Thread.Sleep(200);
+                    while (_bgw.IsBusy) {
+                        // The worker's completion, which clears IsBusy, runs on this thread: let it through
+                        Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new System.Action(delegate { }));
+                        System.Threading.Thread.Sleep(200);
+                    }
                 }
             }
 
@@ -360,6 +369,7 @@ namespace CR5000ControlWPF {
 
                 _bgw = new System.ComponentModel.BackgroundWorker();
                 _bgw.WorkerReportsProgress = true;
+                _bgw.WorkerSupportsCancellation = true;
                 _bgw.DoWork += new System.ComponentModel.DoWorkEventHandler(manualPurge_DoWork);
                 _bgw.ProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(processing_ProgressChanged);
                 _bgw.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(manualPurge_RunWorkerCompleted);
@@ -396,6 +406,7 @@ namespace CR5000ControlWPF {
             else {
                 _bgw = new System.ComponentModel.BackgroundWorker();
                 _bgw.WorkerReportsProgress = true;
+                _bgw.WorkerSupportsCancellation = true;
                 _bgw.DoWork += new System.ComponentModel.DoWorkEventHandler(manualPurge_DoWork);
                 _bgw.ProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(processing_ProgressChanged);
                 _bgw.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(manualPurge_RunWorkerCompleted);

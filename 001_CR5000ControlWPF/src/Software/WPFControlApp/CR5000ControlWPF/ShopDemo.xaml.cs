@@ -116,8 +116,8 @@ namespace CR5000ControlWPF
             {
                 rctFull = s.Bounds;
 
-                if (rctFull.Width > 13000) wcon = true;
-                if (rctFull.Height > 8000) hcon = true;
+                if (rctFull.Width > 1280) wcon = true;
+                if (rctFull.Height > 800) hcon = true;
 
                 if (rctFull.Width > mw) mw = rctFull.Width;
                 if (rctFull.Height > mh) mh = rctFull.Height;
@@ -593,6 +593,7 @@ namespace CR5000ControlWPF
                 Thread.Sleep(500);
                 MoneyOutTransaction(funds - target);
             }
+            else if (funds == target) PostTransaction();
         }
         private void MoneyOutComplete(object sender, RunWorkerCompletedEventArgs e)
         {
@@ -737,7 +738,9 @@ namespace CR5000ControlWPF
             int fundsDue = 0;
             foreach (ShoppingItem item in purch) fundsDue += item.Price;
 
-            if (fundsDue > 0)
+            if (fundsDue > 0 && cct == null)
+                MessageBox.Show("Could not connect to CR5000.", Title);
+            else if (fundsDue > 0)
             {
                 SetDisplayMode(DisplayModes.PAYIN);
                 PopulateCoinLabels();

@@ -72,6 +72,9 @@ namespace CR5000ControlWPF.Tests
 
             Assert.True(cct.deleteCoinSpec(9));
             Assert.Equal("......", cct.getCoinID(9));
+
+            // nothing answers at address 9
+            Assert.Equal(coinProgrammingResponse.UNEXPECTED_FAULT_DETECTED, new clsCCTalk(hid, 9).programCoinSpecNew(spec, 9, false));
         }
 
         [Fact]
@@ -203,6 +206,8 @@ namespace CR5000ControlWPF.Tests
             List<int> progress = new List<int>();
             cct.ProgramProgressEvent += (sender, e) => progress.Add(e.currentProgress);
 
+            Assert.True(cct.isPeripheralProgrammable(peripheralTypes.HOPPER_3));
+            Assert.False(new clsCCTalk(hid, 9).isPeripheralProgrammable(peripheralTypes.HOPPER_3));
             Assert.True(cct.programDeviceFirmware(path, peripheralTypes.HOPPER_3));
             Assert.Equal(new List<int> { 1, 2, 3 }, progress);
             Assert.Equal(image, device.lastFirmwareImage);

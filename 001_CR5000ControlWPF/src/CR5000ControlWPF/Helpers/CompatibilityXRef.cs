@@ -81,7 +81,7 @@ namespace CR5000ControlWPF
             string ts = string.Empty;
             if (trkA)
             {
-                if (trkB && trkC) { ts = "A, B or C"; } else if (trkB) { ts = "A or B"; } else { ts = "A"; }
+                if (trkB && trkC) { ts = "A, B or C"; } else if (trkB) { ts = "A or B"; } else if (trkC) { ts = "A or C"; } else { ts = "A"; }
             }
             else if (trkB)
             {

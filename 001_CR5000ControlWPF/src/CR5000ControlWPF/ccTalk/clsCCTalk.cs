@@ -181,9 +181,9 @@ namespace ccTalk
         public string getSoftwareRev()
         {
             byte[] packet = new byte[5];
-            packet[0] = 55; //dest
+            packet[0] = (byte)_dest; //dest
             packet[1] = 0; //length
-            packet[2] = 1; //source
+            packet[2] = (byte)_src; //source
             packet[3] = 241; //hdr - software revision
             packet[4] = buildSimpleCCTalkChecksum(packet);
 
@@ -196,9 +196,9 @@ namespace ccTalk
         public string getBootloaderRev()
         {
             byte[] packet = new byte[5];
-            packet[0] = 55; //dest
+            packet[0] = (byte)_dest; //dest
             packet[1] = 0; //length
-            packet[2] = 1; //source
+            packet[2] = (byte)_src; //source
             packet[3] = 0x4c; //hdr - bootloader revision
             packet[4] = buildSimpleCCTalkChecksum(packet);
 
@@ -211,9 +211,9 @@ namespace ccTalk
         public string getCommsRevision()
         {
             byte[] packet = new byte[5];
-            packet[0] = 55; //dest
+            packet[0] = (byte)_dest; //dest
             packet[1] = 0; //length
-            packet[2] = 1; //source
+            packet[2] = (byte)_src; //source
             packet[3] = 4; //hdr - comms rev
             packet[4] = buildSimpleCCTalkChecksum(packet);
 
@@ -892,7 +892,7 @@ namespace ccTalk
 
             _hid.WriteCCTalk(packet);
             _hid.ReadCCTalk(ccTalkReplyType.none);
-            return _hid.ccTalkResponse.rawData[5] == 1;
+            return _hid.ccTalkResponse.rawData.Length > 5 && _hid.ccTalkResponse.rawData[5] == 1;
         }
 
         #region Program Device Firmware
@@ -1319,7 +1319,7 @@ namespace ccTalk
             _hid.WriteCCTalk(packet, 0, 0, true, false);
             _hid.ReadCCTalk(ccTalkReplyType.none);
 
-            return _hid.ccTalkResponse.rawData[4] == 0;
+            return _hid.ccTalkResponse.rawData.Length > 4 && _hid.ccTalkResponse.rawData[4] == 0;
         }
 
         private bool programCoinSpecEndAfterError()

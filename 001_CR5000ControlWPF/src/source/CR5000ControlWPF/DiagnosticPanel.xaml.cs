@@ -134,7 +134,7 @@ namespace CR5000ControlWPF
         }
         private void displayInputStatesComplete(object sender, RunWorkerCompletedEventArgs e)
         {
-            if(radILOn.IsChecked.Value)
+            if(e.Error == null && radILOn.IsChecked.Value)
             {
                 ccTalkInputStates inputStates = (ccTalkInputStates)e.Result;
                 setLEDState(ledIL01On, ledIL01Off, inputStates.hopperRetainerBar);
@@ -173,7 +173,7 @@ namespace CR5000ControlWPF
         }
         private void displayOptoStatesFastComplete(object sender, RunWorkerCompletedEventArgs e)
         {
-            if(radOSOn.IsChecked.Value)
+            if(e.Error == null && radOSOn.IsChecked.Value)
             {
                 ccTalkOptoStates optoStates = (ccTalkOptoStates)e.Result;
                 setLEDState(ledOS01On, ledOS01Off, optoStates.sorterExitHopper1);
@@ -319,7 +319,8 @@ namespace CR5000ControlWPF
         }
         private void setupActivityRegister()
         {
-            if (_cct.sendPoll())
+            // The polling chain ends when the window closes
+            if (IsLoaded && _cct != null && _cct.sendPoll())
             {
                 //check if a button has been hit
                 //then fire it if we are connected
@@ -352,7 +353,12 @@ namespace CR5000ControlWPF
                     _btn = 0;
                 }
                 if (!radACOn.IsChecked.Value && !radILOn.IsChecked.Value && !radOSOn.IsChecked.Value)                   //if nothing is enabled play back slowly
-                    System.Threading.Thread.Sleep(500);
+                {
+                    // keep handling the buttons without blocking the window; radOn_Checked restarts the chain once an option is on
+                    DispatcherTimer idle = new DispatcherTimer { Interval = new TimeSpan(0, 0, 0, 0, 500) };
+                    idle.Tick += delegate { idle.Stop(); if (!radACOn.IsChecked.Value && !radILOn.IsChecked.Value && !radOSOn.IsChecked.Value) setupActivityRegister(); };
+                    idle.Start();
+                }
                 else
                 {
                     if (radACOn.IsChecked.Value)
@@ -382,7 +388,7 @@ namespace CR5000ControlWPF
                     if (hDevice.Open(hdiDHID))
                         _cct = new ccTalk.clsCCTalk(hDevice);
 
-                    if(_cct.sendPoll())
+                    if(_cct != null && _cct.sendPoll())
                     {
                         _ds.Stop();
                         _ds = null;
@@ -651,19 +657,19 @@ namespace CR5000ControlWPF
             {
                 
                 case 40:
-                    sol = solenoidValues.SORTER_HOPPER_1;
+                    sol = solenoidValues.EXIT_CUP_ENTRY;
                     break;
                 case 41:
-                    sol = solenoidValues.SORTER_HOPPER_2;
+                    sol = solenoidValues.SORTER_HOPPER_1;
                     break;
                 case 42:
-                    sol = solenoidValues.SORTER_HOPPER_3;
+                    sol = solenoidValues.SORTER_HOPPER_2;
                     break;
                 case 43:
-                    sol = solenoidValues.SORTER_HOPPER_4;
+                    sol = solenoidValues.SORTER_HOPPER_3;
                     break;
                 case 44:
-                    sol = solenoidValues.EXIT_CUP_ENTRY;
+                    sol = solenoidValues.SORTER_HOPPER_4;
                     break;
                 case 45:
                     sol = solenoidValues.TRANSFER_TO_CASHBOX;

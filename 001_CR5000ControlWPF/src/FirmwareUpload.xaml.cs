@@ -750,6 +750,8 @@ namespace CR5000ControlWPF
         {
             //initialise
             _pLst = new List<peripheralTypes>();
+            //nothing to list without a connection - the constructor shows why
+            if (_cct == null) return;
 
             //test peripheral type to determine which will program
             if (_pty == peripheralTypes.DENOMINATOR_1 || _pty == peripheralTypes.DENOMINATOR_2)

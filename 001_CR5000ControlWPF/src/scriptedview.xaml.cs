@@ -1,912 +1,760 @@
-using System;
-using System.IO;
-using System.IO.Compression;
-using System.Collections.Generic;
-
-using System.Linq;
-using System.Threading;
-
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Windows.Shapes;
-
-using System.Security.Cryptography;
-
-using ccTalk;
-using HID;
-
-using CPIUserSoftwareLicence;
-using System.ServiceProcess;
-
-using CR5000ControlWPF.Properties;
-
-namespace CR5000ControlWPF
-{
+namespace CR5000ControlWPF {
+    
+    
     /// <summary>
-    /// Interaction logic for scriptedview.xaml
+    /// scriptedview
     /// </summary>
-    public partial class scriptedview : Window
-    {
-        private statusMessage readBuildCode(int deviceID)
-        {
-            statusMessage status = new statusMessage();
-            string t = _cct.getPeripheralBuildCode((peripheralTypes)deviceID);
+    public partial class scriptedview : System.Windows.Window, System.Windows.Markup.IComponentConnector {
+        
+        
 
-            if (t.Length > 0)
-            {
-                status = createBGWTaskEntry(string.Format("{0} Build Code: {1}", getPeripheralDescription(deviceID), t), scriptTaskResult.pass, true);
-            }
-            else
-            {
-                status = createBGWTaskEntry(string.Format("{0} Build Code could not be determined", getPeripheralDescription(deviceID)), scriptTaskResult.fail, true);
-            }
 
-            return status;
+        
+        private int __PRIME_CASHBOX_TIMEOUT = 20;
+
+        
+        private int __PURGE_CASHBOX_TIMEOUT = 90;
+
+        
+        private int __POST_PAYOUT_TIMEOUT = 20;
+
+        
+        private int __INIT_MAX_SECONDS = 60;
+
+        
+        private ccTalk.clsCCTalk _cct = null;
+
+        
+        private System.Collections.Generic.List<string> _err = new System.Collections.Generic.List<string>();
+
+        
+        private string[] _scl = null;
+
+        
+        private string[] _shl = null;
+
+        
+        private System.Collections.Generic.List<CR5000ControlWPF.transactionTest> _ttt = null;
+
+        
+        private System.Xml.XmlDocument _xml = null;
+
+        
+        private string _fwSourceFolder = string.Empty;
+
+        
+        private string _fwxSourceFolder = string.Empty;
+
+        
+        private string _csSourceFolder = string.Empty;
+
+        
+        private string _rmFileName = string.Empty;
+
+        
+        private System.ComponentModel.BackgroundWorker _bgw = null;
+
+        
+        private bool _wdog = false;
+
+        
+        private bool _logResults = false;
+
+        
+        private string _logFP = string.Empty;
+
+        
+        private string _sumFP = string.Empty;
+
+        
+        private string _sddFP = string.Empty;
+
+        
+        private int snForTest = 0;
+
+        
+        private int snForController = 0;
+
+        
+        private bool abortTest = false;
+
+        
+        private bool bulkFillMode = false;
+
+        
+        private bool bulkFillModeEnd = false;
+
+        
+        private bool isOK = false;
+
+        
+        private int ttto = 0;
+
+        
+        private string _productName = "CRX000";
+
+
+        public scriptedview(string ProductName) {
+            this.InitializeComponent();
+            _productName = ProductName;
+            btnRun.IsEnabled = false;
         }
 
-        private statusMessage sendPoll()
-        {
-            statusMessage status = new statusMessage();
+        
+        private void Window_Loaded(object sender, System.Windows.RoutedEventArgs e) {
+            lblTitle.Content = string.Format("Run {0} Script", _productName);
 
+            // Code for Throbber Control
+            System.Windows.Media.Brush _fillR1 = cpbThrobber.C1.Fill = cpbThrobber.C2.Fill = cpbThrobber.C3.Fill = cpbThrobber.C4.Fill = cpbThrobber.C5.Fill = cpbThrobber.C6.Fill = cpbThrobber.C7.Fill = cpbThrobber.C8.Fill = (System.Windows.Media.Brush)System.Windows.Application.Current.Resources[getProductSpecificColorBrush()];
 
-            if (_cct.sendPoll())
-            {
-                status = createBGWTaskEntry("Poll response: ACK", scriptTaskResult.pass, true);
-            }
-            else
-            {
-                status = createBGWTaskEntry(string.Format("{0} did not respond to poll", _productName), scriptTaskResult.fail, true);
-            }
+            // If there is current device information - try and locate the device in WMI if present - if located, 
+            // obtain it's serial number and open the HID as a new instance of clsCCTalk class - allowing for interactions
+            // with device
+            initDevice(true);
 
-            return status;
-        }
+            if (CR5000ControlWPF.Properties.Settings.Default.lastLoadedScript.Length > 0) loadScript(CR5000ControlWPF.Properties.Settings.Default.lastLoadedScript);
 
-        private void readRetailFaultCode()
-        {
-            string faultMessageResponse = string.Empty;
-
-            ccTalk.ccTalkRetailFaultCode rcc = _cct.requestRetailFaultCode();
-
-            faultMessageResponse = rcc.translateFaultCode(Properties.Resources.xyzFaultCodes);
-            reportDirectProgress(createBGWTaskEntry(string.Format("Self Test Response: {0}", faultMessageResponse), scriptTaskResult.not_applicable, true));
-        }
-
-        private void readFatalNonFatalFaultCodes()
-        {
-            ccTalk.ccTalkRetailFaultCode rcc = _cct.requestRetailFaultCode();
-
-            reportDirectProgress(createBGWTaskEntry(string.Format("{0} Fatal/Non-Fatal Fault Analysis", _productName), scriptTaskResult.not_applicable, true));
-            if ((rcc.xValue + rcc.yValue + rcc.zValue) > 0)
-            {
-                reportDirectProgress(createBGWTaskEntry(string.Format("Fatal Fault Detected: {0}", rcc.translateFaultCode(Properties.Resources.xyzFaultCodes)), scriptTaskResult.fail, true));
-            }
-            else
-            {
-                reportDirectProgress(createBGWTaskEntry("No fatal faults detected", scriptTaskResult.pass, true));
-            }
-
-            List<string> nonFatalFaults = new List<string>();
-            ccTalk.ccTalkNonFatalFaultCodes nfrc = _cct.requestNonFaultCodes();
-
-            bool bNonZeroValues = false;
-            foreach (int val in nfrc.xValues)
-            {
-                if (val > 0)
-                {
-                    bNonZeroValues = true;
-                }
-            }
-
-            if (bNonZeroValues)
-            {
-                foreach (string s in _cct.requestNonFaultCodes().translateFaultCodes(Properties.Resources.xyzFaultCodes))
-                {
-                    if (s.Substring(s.Length - 2, 2).ToUpper() != "OK")
-                    {
-                        nonFatalFaults.Add(string.Format("Non-Fatal Fault: {0}", s));
-                    }
-                }
-
-                if (nonFatalFaults.Count > 0)
-                {
-                    foreach (string s in nonFatalFaults)
-                    {
-                        reportDirectProgress(createBGWTaskEntry(s, scriptTaskResult.fail, true));
-                    }
-                }
-            }
-
+            // Check if device has been located and whether a script has been loaded - display information to console                       
+            if (_cct != null) setConnectedImage(true); else setConnectedImage(false);
 
         }
 
-        private statusMessage displayActivityRegister()
-        {
-            return createBGWTaskEntry(_cct.getActivityRegister().currentStatusSummary, scriptTaskResult.not_applicable, true);
-        }
+        private string getProductSpecificColorBrush() {
+            string l_body_color_brush = "CR5000Green";
+            switch (_productName) {
+                case "CR5000": l_body_color_brush = "CR5000Green";
+                    break;
+                case "CR6000": l_body_color_brush = "CR6000Yellow";
+                    break;
+            }
 
-        private statusMessage displayOptoStates()
-        {
-            return createBGWTaskEntry(_cct.requestOptoStates().currentStatusSummary, scriptTaskResult.not_applicable, true);
-        }
-
-        private statusMessage displayInputLines()
-        {
-            return createBGWTaskEntry(_cct.requestInputStates().currentStatusSummary, scriptTaskResult.not_applicable, true);
+            return l_body_color_brush;
         }
 
 
         /// <summary>
-        /// Reset the device, cater for fatal condition where controller waits indefinitely during initialisation
+        /// Checks whether the device is present in the current scope of WMI - updates the interface with 
+        /// status of discovery
         /// </summary>
-        private void performReset()
-        {
-            if (_cct.resetDevice())
-            {
-                reportDirectProgress(createBGWTaskEntry("Resetting device...", scriptTaskResult.not_applicable, true));
+        /// <param name="silent">Controls whether interface is updated</param>
+        /// <returns>True if device is present or false</returns>
+        private bool checkDevicePresent(bool silent = false) {
+            bool _result = false;
 
-                bool connected = false;
-
-                DateTime maxTime = DateTime.Now.AddMilliseconds(2000);
-
-                // wait for a few seconds (coded to max wait of 2 sec before moving on) before expecting a device disconnect
-                do
-                {
-                    connected = checkDevicePresent(false);
+            // Check if device information exists - update interface if desired to reflect status
+            if (CR5000ControlWPF.Properties.Settings.Default.lastDeviceSerialNumber != string.Empty) {
+                HID.HIDDeviceInfo l_di = ccTalk.clsCCTalkSupport.getDeviceBySerialNumber(CR5000ControlWPF.Properties.Settings.Default.lastDeviceSerialNumber);
+                if (l_di != null) {
+                    _result = true;
+                    if (!silent) reportDirectProgress(createBGWTaskEntry($"{_productName} is present in WMI", scriptTaskResult.pass));
                 }
-                while (connected && DateTime.Now < maxTime);
-
-                if (!connected)
-                {
-                    // expected as a device reset results in a direct disconnect
-                    reportDirectProgress(createBGWTaskEntry("Device has been disconnected", scriptTaskResult.not_applicable, true));
-
-                    // wait for up to 30 seconds for a device to reconnect
-                    maxTime = DateTime.Now.AddMilliseconds(30000);
-
-                    do
-                    {
-                        System.Threading.Thread.Sleep(1000);
-                        connected = initDeviceResetAlternative();
-                    }
-                    while (!connected && DateTime.Now < maxTime);
-
-                    if (connected)
-                    {
-                        reportDirectProgress(createBGWTaskEntry("Device reset has completed", scriptTaskResult.pass, true));
-
-                        ccTalk.ccTalkActivityRegister car = null;
-
-                        // allow until max of init timeout value for the device to leave the initialisation state
-                        maxTime = DateTime.Now.AddSeconds(__INIT_MAX_SECONDS);
-                        do
-                        {
-                            System.Threading.Thread.Sleep(1000);
-                            car = _cct.getActivityRegister();
-                            connected = car.recyclerInitialising;
-                        }
-                        while (connected && DateTime.Now < maxTime);
-
-                        if (!connected)
-                        {
-                            reportDirectProgress(createBGWTaskEntry("Device has initialised", scriptTaskResult.pass, true));
-
-                            if (car.faultCondition)
-                            {
-                                reportDirectProgress(createBGWTaskEntry("Failed to reset device - fault detected on restart", scriptTaskResult.fail, true));
-                                reportDirectProgress(createBGWTaskEntry(car.currentStatusSummary, scriptTaskResult.not_applicable, true));
-                                reportDirectProgress(createBGWTaskEntry(_cct.requestInputStates().currentStatusSummary, scriptTaskResult.not_applicable, true));
-                                reportDirectProgress(createBGWTaskEntry(_cct.requestOptoStates().currentStatusSummary, scriptTaskResult.not_applicable, true));
-
-                                //THIS IS WHERE ISSUES WITH THE FIRMWARE QUALITY ARE DISPLAYED
-                                if (car.reserved6) reportDirectProgress(createBGWTaskEntry(getDiagnosticOutput(), scriptTaskResult.not_applicable, true));
-
-                            }
-                        }
-                        else
-                        {
-                            reportDirectProgress(createBGWTaskEntry("Failed to reset device - initialisation did not finish within time limit", scriptTaskResult.fail, true));
-                            reportDirectProgress(createBGWTaskEntry(car.currentStatusSummary, scriptTaskResult.not_applicable, true));
-                            reportDirectProgress(createBGWTaskEntry(_cct.requestInputStates().currentStatusSummary, scriptTaskResult.not_applicable, true));
-                            reportDirectProgress(createBGWTaskEntry(_cct.requestOptoStates().currentStatusSummary, scriptTaskResult.not_applicable, true));
-
-                            //THIS IS WHERE ISSUES WITH THE FIRMWARE QUALITY ARE DISPLAYED
-                            if (car.reserved6) reportDirectProgress(createBGWTaskEntry(getDiagnosticOutput(), scriptTaskResult.not_applicable, true));
-
-                        }
-                    }
-                    else
-                    {
-                        reportDirectProgress(createBGWTaskEntry("Failed to reset device - device did not reconnect", scriptTaskResult.fail, true));
-                    }
-                }
-                else
-                {
-                    reportDirectProgress(createBGWTaskEntry("Failed to reset device - device did not disconnect", scriptTaskResult.fail, true));
+                else {
+                    if (!silent) reportDirectProgress(createBGWTaskEntry($"{_productName} is not present in WMI", scriptTaskResult.not_applicable));
                 }
             }
+            else {
+                if (!silent) reportDirectProgress(createBGWTaskEntry($"Could not search for unknown {_productName}", scriptTaskResult.fail));
+            }
+
+            return _result;
         }
 
-        private void performResetIgnoreResult()
-        {
-            if (_cct.resetDevice())
-            {
-                reportDirectProgress(createBGWTaskEntry("Resetting device...", scriptTaskResult.not_applicable, true));
 
-                bool connected = false;
+        /// <summary>
+        /// Initialises a new connection to the device, via HID - provided the device is present in the current scope of WMI
+        /// </summary>
+        /// <param name="displayResult">Controls whether search for device and/or initialisation is reported to user</param>
+        private bool initDevice(bool displayResult = true) {
+            bool _result = false;
 
-                DateTime maxTime = DateTime.Now.AddMilliseconds(2000);
-
-                // wait for a few seconds (coded to max wait of 2 sec before moving on) before expecting a device disconnect
-                do
-                {
-                    connected = checkDevicePresent(false);
-                }
-                while (connected && DateTime.Now < maxTime);
-                
-
-                if (!connected)
-                {
-                    // expected as a device reset results in a direct disconnect
-                    reportDirectProgress(createBGWTaskEntry("Device has been disconnected", scriptTaskResult.not_applicable, true));
-
-                    // wait for up to 30 seconds for a device to reconnect
-                    maxTime = DateTime.Now.AddMilliseconds(30000);
-
-                    do
-                    {
-                        System.Threading.Thread.Sleep(1000);
-                        connected = initDeviceResetAlternative();
-                    }
-                    while (!connected && DateTime.Now < maxTime);
-
-                    if (connected)
-                    {
-                        reportDirectProgress(createBGWTaskEntry("Device reset has completed", scriptTaskResult.pass, true));
-
-                        ccTalk.ccTalkActivityRegister car = null;
-
-                        // allow until max of init timeout value for the device to leave the initialisation state
-                        maxTime = DateTime.Now.AddSeconds(__INIT_MAX_SECONDS);
-                        do
-                        {
-                            System.Threading.Thread.Sleep(1000);
-                            car = _cct.getActivityRegister();
-                            connected = car.recyclerInitialising;
-                        }
-                        while (connected && DateTime.Now < maxTime);
-
-                        if (!connected)
-                        {
-                            reportDirectProgress(createBGWTaskEntry("Device has initialised", scriptTaskResult.pass, true));
-
-                            // ignore fault condition as likely to appear at this stage if doors are open etc.
-                        }
-                        else
-                        {
-                            reportDirectProgress(createBGWTaskEntry("Failed to reset device - device did not completely initialisation within limit", scriptTaskResult.not_applicable, true));
-                        }
-                    }
-                    else
-                    {
-                        reportDirectProgress(createBGWTaskEntry("Failed to reset device - device did not reconnect", scriptTaskResult.not_applicable, true));
+            // Only open device if previously connected to device and reference to HIDDeviceInfo is not null - 
+            // provides indication of device being present
+            if (CR5000ControlWPF.Properties.Settings.Default.lastDeviceSerialNumber != string.Empty) {
+                HID.HIDDeviceInfo l_di = ccTalk.clsCCTalkSupport.getDeviceBySerialNumber(CR5000ControlWPF.Properties.Settings.Default.lastDeviceSerialNumber);
+                if (l_di != null) {
+                    HID.HIDDevice l_hd = new HID.HIDDevice();
+                    if (l_hd.Open(l_di)) {
+                        if (_cct != null) _cct.device.Close(); // Release the connection this one replaces
+                        _cct = new ccTalk.clsCCTalk(l_hd);
+                        if (displayResult) createTaskEntry($"{_productName} Connected", scriptTaskResult.pass);
+                        _result = true;
                     }
                 }
-                else
-                {
-                    reportDirectProgress(createBGWTaskEntry("Failed to reset device - device did not disconnect", scriptTaskResult.not_applicable, true));
-                }
+                else if (displayResult) createTaskEntry($"Could not connect to {_productName}", scriptTaskResult.fail);
             }
+            else if (displayResult) createTaskEntry($"Could not connect to {_productName} (No HID device identified for connection)", scriptTaskResult.fail);
+
+
+            return _result;
         }
 
-        private void waitForReset()
-        {
-            reportDirectProgress(createBGWTaskEntry("Resetting device...", scriptTaskResult.not_applicable, true));
 
-            bool connected = false;
-            DateTime maxTime = DateTime.Now.AddMilliseconds(2000);
-
-
-            maxTime = DateTime.Now.AddMilliseconds(20000);
-
-            do
-            {
-                System.Threading.Thread.Sleep(1000);
-                connected = initDeviceResetAlternative();
-            }
-            while (!connected && DateTime.Now < maxTime);
-
-            if (connected)
-            {
-                reportDirectProgress(createBGWTaskEntry("Device reset has completed", scriptTaskResult.pass, true));
-
-                ccTalk.ccTalkActivityRegister car = null;
-
-                // allow until max of init timeout value for the device to leave the initialisation state
-                maxTime = DateTime.Now.AddSeconds(__INIT_MAX_SECONDS);
-                do
-                {
-                    System.Threading.Thread.Sleep(1000);
-                    car = _cct.getActivityRegister();
-                    connected = car.recyclerInitialising;
-                }
-                while (connected && DateTime.Now < maxTime);
-
-                if (!connected)
-                {
-                    reportDirectProgress(createBGWTaskEntry("Device has initialised", scriptTaskResult.pass, true));
-
-                    if (car.faultCondition)
-                    {
-                        reportDirectProgress(createBGWTaskEntry("Failed to reset device - fault detected on restart", scriptTaskResult.fail, true));
-                        reportDirectProgress(createBGWTaskEntry(car.currentStatusSummary, scriptTaskResult.not_applicable, true));
-                        reportDirectProgress(createBGWTaskEntry(_cct.requestInputStates().currentStatusSummary, scriptTaskResult.not_applicable, true));
-                        reportDirectProgress(createBGWTaskEntry(_cct.requestOptoStates().currentStatusSummary, scriptTaskResult.not_applicable, true));
-                        //THIS IS WHERE ISSUES WITH THE FIRMWARE QUALITY ARE DISPLAYED
-                        if (car.reserved6) reportDirectProgress(createBGWTaskEntry(getDiagnosticOutput(), scriptTaskResult.not_applicable, true));
-                    }
-                }
-                else
-                {
-                    reportDirectProgress(createBGWTaskEntry("Failed to reset device - initialisation did not finish within time limit", scriptTaskResult.fail, true));
-                    reportDirectProgress(createBGWTaskEntry(car.currentStatusSummary, scriptTaskResult.not_applicable, true));
-                    reportDirectProgress(createBGWTaskEntry(_cct.requestInputStates().currentStatusSummary, scriptTaskResult.not_applicable, true));
-                    reportDirectProgress(createBGWTaskEntry(_cct.requestOptoStates().currentStatusSummary, scriptTaskResult.not_applicable, true));
-                    //THIS IS WHERE ISSUES WITH THE FIRMWARE QUALITY ARE DISPLAYED
-                    if (car.reserved6) reportDirectProgress(createBGWTaskEntry(getDiagnosticOutput(), scriptTaskResult.not_applicable, true));
-                }
-            }
-            else
-            {
-                reportDirectProgress(createBGWTaskEntry("Failed to reset device - device did not reconnect", scriptTaskResult.fail, true));
-            }
+        private void btnExit_Click(object sender, System.Windows.RoutedEventArgs e) {
+            // Collapse beginning state display of interface
+            cvsResult.Visibility = cvsTransact.Visibility = System.Windows.Visibility.Collapsed;
+            Close();
         }
 
-        private void waitForResetIgnoreResult()
-        {
-            reportDirectProgress(createBGWTaskEntry("Resetting device...", scriptTaskResult.not_applicable, true));
+        private void btnRun_Click(object sender, System.Windows.RoutedEventArgs e) {
+            // Reset counter and collapse beginning state display of interface
+            snForTest = 0;
+            cvsResult.Visibility = cvsTransact.Visibility = txtPC.Visibility = System.Windows.Visibility.Collapsed;
 
-            bool connected = false;
-            DateTime maxTime = DateTime.Now.AddMilliseconds(2000);
+            btnFill.IsHitTestVisible = btnPurge.IsHitTestVisible = false;
+            btnCancel.IsHitTestVisible = true; // Makes it possible to cancel ongoing test
+            runScript();
+        }
+
+        private void btnLoad_Click(object sender, System.Windows.RoutedEventArgs e) {
+            // Collapse beginning state display of interface
+            cvsResult.Visibility = cvsTransact.Visibility = txtPC.Visibility = System.Windows.Visibility.Collapsed;
+            selectScript();
+        }
+
+        private void btnCancel_Click(object sender, System.Windows.RoutedEventArgs e) {
+            doCancellation(true);
+        }
 
 
-            maxTime = DateTime.Now.AddMilliseconds(20000);
-
-            do
-            {
-                System.Threading.Thread.Sleep(1000);
-                connected = initDeviceResetAlternative();
-            }
-            while (!connected && DateTime.Now < maxTime);
-
-            if (connected)
-            {
-                reportDirectProgress(createBGWTaskEntry("Device reset has completed", scriptTaskResult.pass, true));
-
-                ccTalk.ccTalkActivityRegister car = null;
-
-                // allow until max of init timeout value for the device to leave the initialisation state
-                maxTime = DateTime.Now.AddSeconds(__INIT_MAX_SECONDS);
-                do
-                {
-                    System.Threading.Thread.Sleep(1000);
-                    car = _cct.getActivityRegister();
-                    connected = car.recyclerInitialising;
-                }
-                while (connected && DateTime.Now < maxTime);
-
-                if (!connected)
-                {
-                    reportDirectProgress(createBGWTaskEntry("Device has initialised", scriptTaskResult.pass, true));
-
-                    if (car.faultCondition)
-                        reportDirectProgress(createBGWTaskEntry("Failed to reset device - fault detected on restart", scriptTaskResult.not_applicable, true));
-                }
-                else
-                {
-                    reportDirectProgress(createBGWTaskEntry("Failed to reset device - initialisation did not finish within time limit", scriptTaskResult.not_applicable, true));
-                }
-            }
-            else
-            {
-                reportDirectProgress(createBGWTaskEntry("Failed to reset device - device did not reconnect", scriptTaskResult.not_applicable, true));
-            }
+        /// <summary>
+        /// Process button request to do manual purge (5000 cashbox, 62xx Hoppers)
+        /// </summary>
+        private void btnPurge_Click(object sender, System.Windows.RoutedEventArgs e) {
+            doManualPurge();
         }
 
         /// <summary>
-        /// In the case where a controller but where the controller looses communications before uploading a new image
-        /// the application must try and find the device via its serial number at the comm port low level
+        /// Process button request to do manual fill
         /// </summary>
-        /// <returns>Result of the connection success/failure via the serial number already read</returns>
-        private bool initDeviceResetAlternative()
-        {
-            bool result = false;
+        private void btnFill_Click(object sender, System.Windows.RoutedEventArgs e) {
+            doManualFill();
+        }
+        private void btnInteractOK_Click(object sender, System.Windows.RoutedEventArgs e) {
+            doOK();
+        }
 
-            if (Settings.Default.lastDeviceSerialNumber != string.Empty)
-            {
-                HID.HIDDeviceInfo cctalkDevice = clsCCTalkSupport.getDeviceBySerialNumber(Settings.Default.lastDeviceSerialNumber);
-                if (cctalkDevice != null)
-                {
-                    HIDDevice d = new HIDDevice();
-                    if (d.Open(cctalkDevice))
-                    {
-                        _cct = new clsCCTalk(d);
-                        reportDirectProgress(createBGWTaskEntry(string.Format("{0} Connected", _productName), scriptTaskResult.pass, true));
-                        result = true;
-                    }
-                    else
-                    {
-                        reportDirectProgress(createBGWTaskEntry(string.Format("Connect to {0} but failed to open for communication", _productName), scriptTaskResult.not_applicable, true));
+        private void btnInteractCancel_Click(object sender, System.Windows.RoutedEventArgs e) {
+            doCancellation(true);
+        }
 
+
+        /// <summary>
+        /// Process user acknowleging completion of operator action in tray and process
+        /// </summary>
+        private void doOK() {
+            isOK = true;
+        }
+
+
+        /// <summary>
+        /// Handle cancellation of ongoing test and reset of interface
+        /// </summary>
+        /// <param name="UserCancelled">Indicates whether by user or other agent</param>
+        private void doCancellation(bool UserCancelled) {
+            if (bulkFillMode)
+                doBulkFillCancel();
+            else {
+                reportDirectProgress(createBGWTaskEntry("User has cancelled current test", scriptTaskResult.fail));
+                abortTest = UserCancelled;        // Hook for post test actions for abort
+
+                // check if background is instantiated and busy - cancel it
+                if (_bgw != null) {
+                    if (_bgw.IsBusy) {
+                        txtPC.Visibility = System.Windows.Visibility.Visible; // Restore visibility of progress bar which resolves display bug
+                        _bgw.CancelAsync();
                     }
                 }
-                else
-                {
-                    reportDirectProgress(createBGWTaskEntry(string.Format("Could not connect to {0}", _productName), scriptTaskResult.not_applicable, true));
+
+                // Collapse on-screen items whether or not background thread is ongoing       
+                cvsInteract.Visibility = cvsTransact.Visibility = grdBlind.Visibility = System.Windows.Visibility.Collapsed;
+                cvsCancel.Visibility = System.Windows.Visibility.Visible;
+            }
+        }
+
+
+        /// <summary>
+        /// Process manual fill operation - handles bulk acceptor fill
+        /// </summary>
+        private void doManualFill() {
+            // check if background is instantiated and busy - cancel it
+            if (_bgw != null) {
+                if (_bgw.IsBusy) {
+                    _bgw.CancelAsync();
+                    while (_bgw.IsBusy) {
+                        // The worker's completion, which clears IsBusy, runs on this thread: let it through
+                        Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new System.Action(delegate { }));
+                        System.Threading.Thread.Sleep(200);
+                    }
+                }
+            }
+
+            // Re-initialise device
+            if (initDevice()) {
+                // Disable ui and enable requesting thread to be used to handle instructions to user
+                btnFill.IsHitTestVisible = btnPurge.IsHitTestVisible = btnLoad.IsHitTestVisible = btnRun.IsHitTestVisible = btnExit.IsHitTestVisible = false;
+
+                // Instantiate bgw process end-user dialog
+                bulkFillMode = true;
+                _bgw = new System.ComponentModel.BackgroundWorker();
+                _bgw.WorkerReportsProgress = true;
+                _bgw.WorkerSupportsCancellation = true;
+                _bgw.DoWork += new System.ComponentModel.DoWorkEventHandler(manualFill_DoWork);
+                _bgw.ProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(processing_ProgressChanged);
+                _bgw.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(manualFill_RunWorkerCompleted);
+                _bgw.RunWorkerAsync();
+            }
+        }
+
+
+        /// <summary>
+        /// Handles cancellation of bulk filler mode by sending instruction to ccTalk device and resetting user interface
+        /// </summary>
+        private void doBulkFillCancel() {
+            if (_cct.bulkModeExit())
+                reportDirectProgress(createBGWTaskEntry("Ending bulk fill", scriptTaskResult.not_applicable));
+            else
+                reportDirectProgress(createBGWTaskEntry("Failed to end bulk fill", scriptTaskResult.fail));
+            cvsInteract.Visibility = cvsTransact.Visibility = grdBlind.Visibility = System.Windows.Visibility.Collapsed;
+            bulkFillModeEnd = true;
+        }
+
+
+
+        /// <summary>
+        /// Process ending of background operations intialised for manual fill - reset interface
+        /// </summary>
+        private void manualFill_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e) {
+            // Re-enable disabled buttons for further user activity
+            btnFill.IsHitTestVisible = btnPurge.IsHitTestVisible = btnLoad.IsHitTestVisible = btnRun.IsHitTestVisible = btnExit.IsHitTestVisible = true;
+            grdBlind.Visibility = cvsInteract.Visibility = txtPC.Visibility = System.Windows.Visibility.Collapsed;
+        }
+
+
+        /// <summary>
+        /// Processes user request to enter bulk (note acceptor) fill mode
+        /// </summary>
+        private void manualFill_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e) {
+            // Update user with information about current processing being undertaken and command device to enter bulk mode 
+            if (_cct.bulkModeEnter(true)) {
+                reportDirectProgress(new statusMessage(interactiveMessageType.SHOWWITHBUTTON, "Open fill flap and insert coins...", true, "IX:"));
+                while (bulkFillMode) {
+                    System.Threading.Thread.Sleep(200);
                 }
             }
             else
-            {
-                reportDirectProgress(createBGWTaskEntry(string.Format("Could not connect to {0} (No HID device identified for connection)", _productName), scriptTaskResult.not_applicable, true));
-
-            }
-
-            return result;
-        }
-        private bool checkPeripheralFitted(int deviceID)
-        {
-            return _cct.isPeripheralDeviceFitted((peripheralTypes)deviceID);
+                reportDirectProgress(createBGWTaskEntry("Failed to start bulk fill", scriptTaskResult.fail));
         }
 
-        private void initCCTalk()
-        {
-            _cct = null;
 
-            if (Settings.Default.lastDeviceSerialNumber != string.Empty)
-            {
-                HID.HIDDeviceInfo cctalkDevice = clsCCTalkSupport.getDeviceBySerialNumber(Settings.Default.lastDeviceSerialNumber);
-                if (cctalkDevice != null)
-                {
-                    HIDDevice d = new HIDDevice();
-                    if (d.Open(cctalkDevice))
-                    {
-                        _cct = new clsCCTalk(d);
+        /// <summary>
+        /// Sends request to coin device to purge cashbox contents to box or storage
+        /// </summary>
+        private void doManualPurge() {
+            // check if background is instantiated and busy - cancel it
+            if (_bgw != null) {
+                if (_bgw.IsBusy) {
+                    _bgw.CancelAsync();
+                    while (_bgw.IsBusy) {
+                        // The worker's completion, which clears IsBusy, runs on this thread: let it through
+                        Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new System.Action(delegate { }));
+                        System.Threading.Thread.Sleep(200);
                     }
                 }
             }
+
+            // Re-initialise device
+            if (initDevice()) {
+                // Disable ui and enable requesting thread to be used to handle instructions to user
+                btnFill.IsHitTestVisible = btnPurge.IsHitTestVisible = btnLoad.IsHitTestVisible = btnRun.IsHitTestVisible = btnExit.IsHitTestVisible = false;
+
+                _bgw = new System.ComponentModel.BackgroundWorker();
+                _bgw.WorkerReportsProgress = true;
+                _bgw.WorkerSupportsCancellation = true;
+                _bgw.DoWork += new System.ComponentModel.DoWorkEventHandler(manualPurge_DoWork);
+                _bgw.ProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(processing_ProgressChanged);
+                _bgw.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(manualPurge_RunWorkerCompleted);
+                _bgw.RunWorkerAsync(ccTalk.peripheralTypes.DENOMINATOR_2); // Initiates call to doWork() method of bgw with a parameter set to the denominator
+            }
         }
 
 
-        private int CountDeviceFirmwareInFolder(peripheralTypes DeviceType)
-        {
-            int iCount = 0;
+        /// <summary>
+        /// Handle process to check whether further purge operations would by applicable - exhaust all possible combinations
+        /// for ccTalk devices including hoppers
+        /// </summary>
+        private void manualPurge_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e) {
+            ccTalk.peripheralTypes _PT = (ccTalk.peripheralTypes)e.Result;
+            ccTalk.peripheralTypes _nextPT = ccTalk.peripheralTypes.All;
 
-            string s = string.Empty;
-
-            switch (DeviceType)
-            {
-                case peripheralTypes.CONTROLLER:
-                    s = "XCC";
+            switch (_PT) {
+                case ccTalk.peripheralTypes.DENOMINATOR_2: _nextPT = ccTalk.peripheralTypes.HOPPER_1;
                     break;
-
-                case peripheralTypes.COIN_ACCEPTOR:
-                    s = "XCV";
+                case ccTalk.peripheralTypes.HOPPER_1: _nextPT = ccTalk.peripheralTypes.HOPPER_2;
                     break;
-
-                case peripheralTypes.HOPPER_1:
-                    s = "XCH";
+                case ccTalk.peripheralTypes.HOPPER_2: _nextPT = ccTalk.peripheralTypes.HOPPER_3;
                     break;
-                case peripheralTypes.HOPPER_2:
-                    s = "XCH";
+                case ccTalk.peripheralTypes.HOPPER_3: _nextPT = ccTalk.peripheralTypes.HOPPER_4;
                     break;
-                case peripheralTypes.HOPPER_3:
-                    s = "XCH";
-                    break;
-                case peripheralTypes.HOPPER_4:
-                    s = "XCH";
-                    break;
-                case peripheralTypes.DENOMINATOR_1:
-                    s = "XCD";
-                    break;
-                case peripheralTypes.DENOMINATOR_2:
-                    s = "XCD";
-                    break;
-                case peripheralTypes.DOOR:
-                    s = "XCL";
-                    break;
-
-                default:
-                    s = "XXX";
+                case ccTalk.peripheralTypes.HOPPER_4: _nextPT = ccTalk.peripheralTypes.All;
                     break;
             }
 
-            if (Directory.Exists(_fwxSourceFolder))
-            {
-                iCount = Directory.GetFiles(_fwxSourceFolder, string.Format("{0}*S1*.bin", s)).Length;
+            if (_nextPT == ccTalk.peripheralTypes.All) {
+                btnFill.IsHitTestVisible = btnPurge.IsHitTestVisible = btnLoad.IsHitTestVisible = btnRun.IsHitTestVisible = btnExit.IsHitTestVisible = true;
+                grdBlind.Visibility = cvsInteract.Visibility = txtPC.Visibility = System.Windows.Visibility.Collapsed;
             }
-
-            return iCount;
+            else {
+                _bgw = new System.ComponentModel.BackgroundWorker();
+                _bgw.WorkerReportsProgress = true;
+                _bgw.WorkerSupportsCancellation = true;
+                _bgw.DoWork += new System.ComponentModel.DoWorkEventHandler(manualPurge_DoWork);
+                _bgw.ProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(processing_ProgressChanged);
+                _bgw.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(manualPurge_RunWorkerCompleted);
+                _bgw.RunWorkerAsync(_nextPT); // Initiates call to doWork() method of bgw with a parameter set to the next peripheral
+            }
         }
 
-        private void doExactFirmwareUpgrade(int deviceID, bool ForceUpdate)
-        {
-            reportDirectProgress(createBGWTaskEntry(string.Format("Check if {0} firmware is set to specific version", getPeripheralDescription(deviceID)), scriptTaskResult.not_applicable, true));
 
-            // first off, get any bootloader upgrades out of the way with the old method as these only need to be on occasions and usually accompany more recent controller upgrades
-            if (deviceID == 1) bootloaderUpdate();
+        /// <summary>
+        /// Handles background work on cashbox or hopper purge - first determines if peripheral is fitted and proceeds to 
+        /// part thereof if it is
+        /// </summary>
+        private void manualPurge_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e) {
+            ccTalk.peripheralTypes _PT = (ccTalk.peripheralTypes)e.Argument;
+            bool _result = true;
 
-            bool bDeviceIsFitted = false;
+            // Handle purge of cashbox - if fitted
+            if (_PT == ccTalk.peripheralTypes.DENOMINATOR_2) {
+                if (_cct.isPeripheralDeviceFitted(ccTalk.peripheralTypes.DENOMINATOR_2)) {
+                    reportDirectProgress(new statusMessage(interactiveMessageType.SHOWWITHOUTBUTTON, "Purge Cashbox (Manual). Please Wait ...000", true, "IX:"));
+                    reportDirectProgress(createBGWTaskEntry("Cashbox (Manual) Purge", scriptTaskResult.not_applicable));
+                    _result = _cct.purgeCashbox();
 
-            if (deviceID == 1) bDeviceIsFitted = true;
-            else bDeviceIsFitted = _cct.isPeripheralDeviceFitted((peripheralTypes)deviceID);
-
-
-            if (bDeviceIsFitted)
-            {
-                string sCurrentVersion = _cct.getPeripheralFirmware((peripheralTypes)deviceID);
-                DateTime maxTime = DateTime.Now.AddSeconds(__INIT_MAX_SECONDS);
-                while(sCurrentVersion=="" && DateTime.Now < maxTime)
-                {
-                    System.Threading.Thread.Sleep(500);
-                    sCurrentVersion = _cct.getPeripheralFirmware((peripheralTypes)deviceID);
+                    if (_result) _result = waitForCashboxBeltStart();
+                    if (_result) _result = waitForTransferChamberToStop(__PURGE_CASHBOX_TIMEOUT);
                 }
-                reportDirectProgress(createBGWTaskEntry(string.Format("Current {0} firmware is {1}", getPeripheralDescription(deviceID), sCurrentVersion), scriptTaskResult.not_applicable, true));
-
-                firmwareRevisionBreakdown fwCurrentVersion = new firmwareRevisionBreakdown(sCurrentVersion);
-                firmwareRevisionBreakdown fwRequestedVersion = new firmwareRevisionBreakdown(findLatestFirmwareRevisionFile(_fwxSourceFolder, deviceID));
-
-
-                if (fwRequestedVersion.deviceType == fwCurrentVersion.deviceType)
-                {
-                    int iCount = CountDeviceFirmwareInFolder(fwRequestedVersion.deviceType);
-
-                    if (iCount == 1)
-                    {
-                        if (fwCurrentVersion.comparableValue != fwRequestedVersion.comparableValue || ForceUpdate == true)
-                        {
-
-                            if (ForceUpdate == true && fwCurrentVersion.comparableValue == fwRequestedVersion.comparableValue)
-                                reportDirectProgress(createBGWTaskEntry(string.Format("{0} Firmware Programming not required, but currently in Force Update mode. Please wait for programming to complete.", getPeripheralDescription(deviceID)), scriptTaskResult.not_applicable, true));
-                            else
-                                reportDirectProgress(createBGWTaskEntry(string.Format("{0} Firmware Programming is required. Please wait for programming to complete.", getPeripheralDescription(deviceID)), scriptTaskResult.not_applicable, true));
-
-                            int iDelayAtStart = 0;
-
-                            // Controller requires extra delay
-                            if (deviceID == 1) iDelayAtStart = 6000;
-
-                            if (deviceID == 2)
-                            {
-                                performResetIgnoreResult();
-                                pollLoop();
-                                System.Threading.Thread.Sleep(5000);
-                            } 
-
-
-
-                            ccTalk.firmwareProgramFeedback resultFirmwareProgramming = _cct.programDeviceFirmwareWithFeedback( System.IO.Path.Combine(_fwxSourceFolder, string.Format(@"{0}.bin", fwRequestedVersion.fileNameWithoutExtension)), (peripheralTypes)deviceID, iDelayAtStart, false);
-                            if (resultFirmwareProgramming == firmwareProgramFeedback.OK)
-                            {
-                                reportDirectProgress(createBGWTaskEntry(string.Format("{0} Firmware programmed successfully from {2} to {1}", getPeripheralDescription(deviceID), fwRequestedVersion.fileNameWithoutExtension, fwCurrentVersion.fileNameWithoutExtension), scriptTaskResult.pass, true));
-
-                                // wait for controller initialisation to complete
-                                if (deviceID == 1)
-                                {
-                                    // force a recreation of the hid device reference
-                                    initCCTalk();
-
-                                    if (waitForInitialisationToStart(false))
-                                        waitForInitialisationToComplete();
-                                }
-                            }
-                            else if (resultFirmwareProgramming == firmwareProgramFeedback.ERROR_AT_START)
-                            {
-                                reportDirectProgress(createBGWTaskEntry(string.Format("{0} Firmware failed to start progamming from {1} to {2}", getPeripheralDescription(deviceID), fwCurrentVersion.fileNameWithoutExtension, fwRequestedVersion.fileNameWithoutExtension), scriptTaskResult.fail, true));
-                            }
-                            else if (resultFirmwareProgramming == firmwareProgramFeedback.ERROR_IN_BLOCK)
-                            {
-                                reportDirectProgress(createBGWTaskEntry(string.Format("{0} Firmware failed during progamming of blocks from {1} to {2}", getPeripheralDescription(deviceID), fwCurrentVersion.fileNameWithoutExtension, fwRequestedVersion.fileNameWithoutExtension), scriptTaskResult.fail, true));
-                            }
-                            else if (resultFirmwareProgramming == firmwareProgramFeedback.ERROR_AT_END)
-                            {
-                                reportDirectProgress(createBGWTaskEntry(string.Format("{0} Firmware failed to finish progamming from {1} to {2}", getPeripheralDescription(deviceID), fwCurrentVersion.fileNameWithoutExtension, fwRequestedVersion.fileNameWithoutExtension), scriptTaskResult.fail, true));
-                            }
-                            else
-                            {
-                                reportDirectProgress(createBGWTaskEntry(string.Format("{0} Firmware failed to program from {1} to {2}", getPeripheralDescription(deviceID), fwCurrentVersion.fileNameWithoutExtension, fwRequestedVersion.fileNameWithoutExtension), scriptTaskResult.fail, true));
-                            }
-                        }
-                        else
-                        {
-                            reportDirectProgress(createBGWTaskEntry(string.Format("{0} Firmware Programming not required. Already at required version and Force Update mode is disabled", getPeripheralDescription(deviceID)), scriptTaskResult.pass, true));
-                        }
-                    }
-                    else
-                    {
-                        reportDirectProgress(createBGWTaskEntry(string.Format("There are {0} versions of firmware for {1} in Specific Match Folder ({2}). Please remove all unnecesary files before trying again.", iCount, getPeripheralDescription(deviceID), _fwxSourceFolder), scriptTaskResult.fail, true));
-                    }
-
-                }
-                else
-                {
-                    reportDirectProgress(createBGWTaskEntry(string.Format("{0} Specific Firmware Check failed: Device types do not match", getPeripheralDescription(deviceID)), scriptTaskResult.fail, true));
-                }
-
             }
-            else
-            {
-                reportDirectProgress(createBGWTaskEntry(string.Format("{0} is not fitted - cannot consider for firmware programming", getPeripheralDescription(deviceID)), scriptTaskResult.fail, true));
-                reportDirectProgress(createBGWTaskEntry(string.Format("If {0} is fitted, please check cable to Door Controller, the Sorter is locked, Hopper Chute is shut and Hopper Bar is down. ", getPeripheralDescription(deviceID)), scriptTaskResult.fail, true));
+            else if (_PT == ccTalk.peripheralTypes.HOPPER_1 || _PT == ccTalk.peripheralTypes.HOPPER_2 || _PT == ccTalk.peripheralTypes.HOPPER_3 || _PT == ccTalk.peripheralTypes.HOPPER_4) {
+                if (_cct.isPeripheralDeviceFitted(_PT)) {
+                    int hopperID = getHopperIDFromPeripheral(_PT);
+                    reportDirectProgress(new statusMessage(interactiveMessageType.SHOWWITHOUTBUTTON, $"Purge Hopper {hopperID} (Manual). Please Wait ...000", true, "IX:"));
+                    reportDirectProgress(createBGWTaskEntry($"Hopper {hopperID} (Manual) Purge", scriptTaskResult.not_applicable));
+                    _result = manualHopperPurge(hopperID);
+                }
             }
+            e.Result = _PT;
+        }
+
+
+        /// <summary>
+        /// Simple converter to return HopperID from peripheralTypes enum
+        /// </summary>
+        /// <param name="type">Peripheral type (hopper)</param>
+        private int getHopperIDFromPeripheral(ccTalk.peripheralTypes type) {
+            int hopperID = 0;
+            switch (type) {
+                case ccTalk.peripheralTypes.HOPPER_1: hopperID = 1;
+                    break;
+                case ccTalk.peripheralTypes.HOPPER_2: hopperID = 2;
+                    break;
+                case ccTalk.peripheralTypes.HOPPER_3: hopperID = 3;
+                    break;
+                case ccTalk.peripheralTypes.HOPPER_4: hopperID = 4;
+                    break;
+            }
+
+            return hopperID;
+        }
+
+        private bool manualHopperPurge(int hopperID) {
+            bool _result = true;
+
+            reportDirectProgress(new statusMessage(interactiveMessageType.SHOWWITHOUTBUTTON, $"Purge Hopper {hopperID} (Manual). Please Wait ...000", true, "IX:"));
+            reportDirectProgress(createBGWTaskEntry($"Hopper {hopperID} (Manual) Purge", scriptTaskResult.not_applicable));
+            _result = _cct.purgeHopper(hopperID);
+
+            if (_result) _result = waitForTransferChamberToStart();
+            if (_result) _result = waitForTransferChamberToStop(__PURGE_CASHBOX_TIMEOUT);
+            return _result;
         }
 
         /// <summary>
-        /// Polls the device until it answers or the time limit is reached
+        /// Sets the image of the connection indicator and the tooltip to be used
         /// </summary>
-        /// <returns>true if poll is answered</returns>
-        private bool pollLoop()
-        {
-            reportDirectProgress(createBGWTaskEntry("Starting poll loop before programming.", scriptTaskResult.not_applicable, true));
-            bool pollAnswered = _cct.sendPoll();
-
-            // device needs more time to respond to poll after new firmware programming
-            DateTime maxTime = DateTime.Now.AddMilliseconds(10000);
-            if (!pollAnswered)
-            {
-                do
-                {
-                    reportDirectProgress(createBGWTaskEntry("Polling before programming.", scriptTaskResult.not_applicable, true));
-                    System.Threading.Thread.Sleep(500);
-                    pollAnswered = _cct.sendPoll();
-                }
-                while (!pollAnswered && DateTime.Now < maxTime);
+        private void setConnectedImage(bool connected) {
+            if (connected) {
+                imgConnection.Source = new System.Windows.Media.Imaging.BitmapImage(new System.Uri(@"/CR5000ControlWPF;component/resources/device64good.png", System.UriKind.Relative));
+                imgConnection.ToolTip = "Connected";
             }
-            return pollAnswered;
+            else {
+                imgConnection.Source = new System.Windows.Media.Imaging.BitmapImage(new System.Uri(@"/CR5000ControlWPF;component/resources/device64fail.png", System.UriKind.Relative));
+                imgConnection.ToolTip = "Not connected";
+            }
         }
 
-        private void doFirmwareUpradeIfRequired(int deviceID)
-        {
-            reportDirectProgress(createBGWTaskEntry(string.Format("Consider firmware upgrade for {0}", getPeripheralDescription(deviceID)), scriptTaskResult.not_applicable, true));
 
+        /// <summary>
+        /// Support routine to write task entries to interface
+        /// </summary>
+        /// <param name="message">Message to be written to interface</param>
+        /// <param name="result">Used to determine whether score indicator should be pass or fail</param>
+        /// <param name="showIcon">Control of display</param>
+        private void createTaskEntry(string message, scriptTaskResult result, bool showIcon = true) {
+            System.Windows.Controls.ListBoxItem _item = new System.Windows.Controls.ListBoxItem();
+            _item.Style = System.Windows.Application.Current.Resources["listBoxItemLight"] as System.Windows.Style;
+            _item.Margin = new System.Windows.Thickness(10, 0, 10, 0);
 
-            // first off, get any bootloader upgrades out of the way with the old method as these only need to be on occasions and usually accompany more recent controller upgrades
-            if (deviceID == 1) bootloaderUpdate();
-
-            if (_cct.isPeripheralDeviceFitted((peripheralTypes)deviceID))
-            {
-                string sCurrentVersion = _cct.getPeripheralFirmware((peripheralTypes)deviceID);
-
-                reportDirectProgress(createBGWTaskEntry(string.Format("Current {0} firmware is {1}", getPeripheralDescription(deviceID), sCurrentVersion), scriptTaskResult.not_applicable, true));
-
-                firmwareRevisionBreakdown fwCurrentVersion = new firmwareRevisionBreakdown(sCurrentVersion);
-                firmwareRevisionBreakdown fwMinVersion = new firmwareRevisionBreakdown(findLatestFirmwareRevisionFile(_fwSourceFolder, deviceID));
-
-
-                if (fwMinVersion.deviceType == fwCurrentVersion.deviceType)
-                {
-                    if (fwCurrentVersion.comparableValue < fwMinVersion.comparableValue)
-                    {
-                        reportDirectProgress(createBGWTaskEntry(string.Format("{0} Firmware Upgrade is required. Please wait for upgrade to complete.", getPeripheralDescription(deviceID)), scriptTaskResult.not_applicable, true));
-
-                        int iDelayAtStart = 0;
-
-                        // Controller requires extra delay
-                        if (deviceID == 1) iDelayAtStart = 6000;
-
-                        ccTalk.firmwareProgramFeedback resultFirmwareProgramming = _cct.programDeviceFirmwareWithFeedback(System.IO.Path.Combine(_fwSourceFolder, string.Format(@"{0}.bin", fwMinVersion.fileNameWithoutExtension)), (peripheralTypes)deviceID, iDelayAtStart, false);
-                        if (resultFirmwareProgramming == firmwareProgramFeedback.OK)
-                        {
-                            reportDirectProgress(createBGWTaskEntry(string.Format("{0} Firmware upgraded successfully to {1}", getPeripheralDescription(deviceID), fwMinVersion.fileNameWithoutExtension), scriptTaskResult.pass, true));
-
-                            // wait for controller initialisation to complete
-                            if (deviceID == 1)
-                            {
-                                // force a recreation of the hid device reference
-                                initCCTalk();
-                                if (waitForInitialisationToStart(false))
-                                    waitForInitialisationToComplete();
-                            }
-                        }
-                        else if (resultFirmwareProgramming == firmwareProgramFeedback.ERROR_AT_START)
-                        {
-                            reportDirectProgress(createBGWTaskEntry(string.Format("{0} Firmware failed to start progamming from {1} to {2}", getPeripheralDescription(deviceID), fwCurrentVersion.fileNameWithoutExtension, fwMinVersion.fileNameWithoutExtension), scriptTaskResult.fail, true));
-                        }
-                        else if (resultFirmwareProgramming == firmwareProgramFeedback.ERROR_IN_BLOCK)
-                        {
-                            reportDirectProgress(createBGWTaskEntry(string.Format("{0} Firmware failed during progamming of blocks from {1} to {2}", getPeripheralDescription(deviceID), fwCurrentVersion.fileNameWithoutExtension, fwMinVersion.fileNameWithoutExtension), scriptTaskResult.fail, true));
-                        }
-                        else if (resultFirmwareProgramming == firmwareProgramFeedback.ERROR_AT_END)
-                        {
-                            reportDirectProgress(createBGWTaskEntry(string.Format("{0} Firmware failed to finish progamming from {1} to {2}", getPeripheralDescription(deviceID), fwCurrentVersion.fileNameWithoutExtension, fwMinVersion.fileNameWithoutExtension), scriptTaskResult.fail, true));
-                        }
-                        else
-                        {
-                            reportDirectProgress(createBGWTaskEntry(string.Format("{0} Firmware failed to upgrade from {1} to {2}", getPeripheralDescription(deviceID), fwCurrentVersion.fileNameWithoutExtension, fwMinVersion.fileNameWithoutExtension), scriptTaskResult.fail, true));
-                        }
-
-                    }
-                    else
-                    {
-                        reportDirectProgress(createBGWTaskEntry(string.Format("{0} Firmware Upgrade not required. Already at minimum required version", getPeripheralDescription(deviceID)), scriptTaskResult.pass, true));
-                    }
-
+            System.Windows.Controls.StackPanel _stack = new System.Windows.Controls.StackPanel();
+            _stack.Orientation = System.Windows.Controls.Orientation.Horizontal;
+            if (showIcon) {
+                switch (result) {
+                    case scriptTaskResult.fail: _stack.Children.Add(createImage("transaction48fail", "Failed"));
+                        break;
+                    case scriptTaskResult.pass: _stack.Children.Add(createImage("transaction48good", "Passed"));
+                        break;
+                    default: _stack.Children.Add(createImage("info", "Info Only"));
+                        break;
                 }
+            }
+            _stack.Children.Add(createLabel(message, System.Windows.Application.Current.Resources["inputLabelLight"] as System.Windows.Style));
+            _item.Content = _stack;
+            lstMessage.Items.Add(_item);
+        }
+
+
+        /// <summary>
+        /// This entry variant accepts a statusMessage object which may contain a simple message type used to indicate
+        /// status of script message (using values from the scriptTaskResult enum) - the expected pass, fail etc
+        /// </summary>
+        /// <param name="message">statusMessage class clone containing message to display, status to show result and a possible icon</param>
+        private System.Windows.Controls.ListBoxItem displayBGWTaskEntry(statusMessage message) {
+            System.Windows.Controls.ListBoxItem _item = new System.Windows.Controls.ListBoxItem();
+            _item.Style = System.Windows.Application.Current.Resources["listBoxItemLight"] as System.Windows.Style;
+            _item.Margin = new System.Windows.Thickness(10, 0, 10, 0);
+
+            System.Windows.Controls.StackPanel _stack = new System.Windows.Controls.StackPanel();
+            _stack.Orientation = System.Windows.Controls.Orientation.Horizontal;
+
+            if (message.displayIcon) _stack.Children.Add(createImage(message.iconURI, message.iconToolTip));
+            _stack.Children.Add(createLabel(message.messageText, System.Windows.Application.Current.Resources["inputLabelLight"] as System.Windows.Style));
+            _item.Content = _stack;
+            return _item;
+        }
+
+
+        /// <summary>
+        /// Overload method used by background process to supply feedback in a device independent manner to the BGW object
+        /// In addition set whether specific test results are to be logged in log file - focuses on test results of history
+        /// </summary>
+        private statusMessage createBGWTaskEntry(string message, scriptTaskResult result, bool showIcon = true) {
+            statusMessage _sm = new statusMessage();
+
+            if (showIcon) {
+                _sm.displayIcon = true;
+                switch (result) {
+                    case scriptTaskResult.fail:
+                        _sm.iconURI = "transaction48fail";
+                        _sm.iconToolTip = "Failed";
+                        break;
+                    case scriptTaskResult.pass:
+                        _sm.iconURI = "transaction48good";
+                        _sm.iconToolTip = "Passed";
+                        break;
+                    case scriptTaskResult.cancel:
+                        _sm.iconURI = "info";
+                        _sm.iconToolTip = "Cancel";
+                        break;
+                    default:
+                        _sm.iconURI = "info";
+                        _sm.iconToolTip = "Info Only";
+                        break;
+                }
+            }
+            _sm.messageText = message;
+            if (_logResults) addResultToLogFile(message);
+            return _sm;
+        }
+
+
+        /// <summary>
+        /// Handles provision of standard text label widget (used by code not XAML definition)
+        /// </summary>
+        private System.Windows.Controls.Label createLabel(string content, System.Windows.Style labelStyle) {
+            System.Windows.Controls.Label _label = new System.Windows.Controls.Label();
+            _label.Style = labelStyle;
+            _label.Content = content;
+            return _label;
+        }
+
+
+        /// <summary>
+        /// Handles creation of image widget for display on interface
+        /// </summary>
+        private System.Windows.Controls.Image createImage(string imageName, string tooltip = "", int width = 16, int height = 16) {
+            System.Windows.Controls.Image _image = new System.Windows.Controls.Image();
+            System.Windows.Media.Imaging.BitmapImage _bmp = new System.Windows.Media.Imaging.BitmapImage();
+            System.Uri _resource = new System.Uri(@"/CR5000ControlWPF;component/resources/" + imageName + ".png", System.UriKind.Relative);
+            _bmp.BeginInit();
+            _bmp.UriSource = _resource;
+            _bmp.EndInit();
+            _image.Width = width;
+            _image.Height = height;
+            _image.Source = _bmp;
+            if (tooltip.Length > 0) _image.ToolTip = tooltip;
+            return _image;
+        }
+
+
+        private void selectScript() {
+            string _fp = selectFileDialog(CR5000ControlWPF.Properties.Settings.Default.lastLoadedScript);
+            if (_fp.Length > 0) {
+                CR5000ControlWPF.Properties.Settings.Default.lastLoadedScript = _fp;
+                CR5000ControlWPF.Properties.Settings.Default.Save();
+                loadScript(_fp);
+                btnRun.IsHitTestVisible = true; ;
+            }
+            else {
+                lstMessage.Items.Add(displayBGWTaskEntry(createBGWTaskEntry("No script file selected. Run script not available.", scriptTaskResult.fail)));
+                btnRun.IsHitTestVisible = false; ;
+            }
+        }
+
+
+        /// <summary>
+        /// Handles user interaction via standard file selection dialog for locating ccTalk scripts
+        /// </summary>
+        /// <param name="defaultLocation">If last file was loaded file path will be used, else use Personal folder</param>
+        private string selectFileDialog(string defaultLocation) {
+            string _result = string.Empty;
+            using (System.Windows.Forms.OpenFileDialog _ofd = new System.Windows.Forms.OpenFileDialog()) {
+                if (defaultLocation.Length == 0)
+                    _ofd.InitialDirectory = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
                 else
-                {
-                    reportDirectProgress(createBGWTaskEntry(string.Format("{0} Firmware Upgrade Check failed: Device types do not match", getPeripheralDescription(deviceID)), scriptTaskResult.fail, true));
+                    _ofd.InitialDirectory = defaultLocation;
+                _ofd.Filter = "CR5000/CR6000 script files (*.crs)|*.crs";
+                if (_ofd.ShowDialog() == System.Windows.Forms.DialogResult.OK) _result = _ofd.FileName;
+            }
+            return _result;
+        }
+
+
+        private void loadScript(string filepath) {
+            createTaskEntry($"Started loading script {System.IO.Path.GetFileName(filepath)}", scriptTaskResult.not_applicable);
+            _xml = new System.Xml.XmlDocument();
+            _xml.XmlResolver = null;
+            try {
+                _xml.Load(filepath);
+                createTaskEntry($"Finished loading script {System.IO.Path.GetFileName(filepath)}", scriptTaskResult.not_applicable);
+            }
+            catch {
+                createTaskEntry($"Finished loading script {System.IO.Path.GetFileName(filepath)}", scriptTaskResult.not_applicable);
+            }
+
+            // Enable the run script option if not currently busy with another script
+            if (_xml.ChildNodes.Count > 0) {
+                btnRun.IsEnabled = true;
+                btnRun.Focus();
+            }
+            else btnRun.IsEnabled = false;
+        }
+
+
+        private void runScript() {
+            lstMessage.Items.Clear();
+            if (_xml != null) {
+                if (_xml.ChildNodes.Count > 1) {
+                    if (_xml.ChildNodes[1].ChildNodes.Count > 0) {
+                        if (initDevice()) {
+                            // Instantiate new background worker thread and previously loaded script document element
+                            _bgw = new System.ComponentModel.BackgroundWorker();
+                            _bgw.WorkerReportsProgress = true;
+                            _bgw.WorkerSupportsCancellation = true;
+                            _bgw.DoWork += new System.ComponentModel.DoWorkEventHandler(processing_DoWork);
+                            _bgw.ProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(processing_ProgressChanged);
+                            _bgw.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(processing_RunWorkerCompleted);
+                            _bgw.RunWorkerAsync(_xml.DocumentElement); // Initiates call to doWork() method of bgw with a parameter set to the script
+                        }
+                    }
+                    else createTaskEntry("XML script is empty or corrupt", scriptTaskResult.fail);
                 }
-
+                else createTaskEntry("XML script is empty or corrupt", scriptTaskResult.fail);
             }
-            else
-            {
-                reportDirectProgress(createBGWTaskEntry(string.Format("{0} is not fitted - cannot consider for upgrade", getPeripheralDescription(deviceID)), scriptTaskResult.fail, true));
-            }
-
-        }
-
-        private void reportDirectProgress(statusMessage message)
-        {
-            List<statusMessage> lstFirstMessage = new List<statusMessage>();
-            lstFirstMessage.Add(message);
-
-            // live report message
-            if (_bgw != null)
-            {
-                if (_bgw.IsBusy)
-                    _bgw.ReportProgress(0, lstFirstMessage);
-            }
-        }
-
-        private string findLatestFirmwareRevisionFile(string folder, int deviceID)
-        {
-            string sPrefix = string.Empty;
-
-
-            switch (deviceID)
-            {
-                case 1:
-                    sPrefix = "XCC";
-                    break;
-
-                case 2:
-                    sPrefix = "XCV";
-                    break;
-
-                case 3:
-                    sPrefix = "XCH";
-                    break;
-                case 4:
-                    sPrefix = "XCH";
-                    break;
-                case 5:
-                    sPrefix = "XCH";
-                    break;
-                case 6:
-                    sPrefix = "XCH";
-                    break;
-                case 7:
-                    sPrefix = "XCD";
-                    break;
-                case 8:
-                    sPrefix = "XCD";
-                    break;
-                case 9:
-                    sPrefix = "XCL";
-                    break;
-
-                default:
-                    sPrefix = "XXX";
-                    break;
-            }
-
-            List<string> files = new List<string>();
-            if (Directory.Exists(folder))
-            {
-                foreach (string s in Directory.GetFiles(folder, string.Format("{0}*S1*.bin", sPrefix)))
-                    files.Add(s);
-            }
-
-            if (files.Count > 0)
-            {
-                files.Sort();
-                sPrefix = System.IO.Path.GetFileNameWithoutExtension(System.IO.Path.Combine(folder, files[files.Count - 1]));
-            }
-            else
-            {
-                // assume a lowest spec match string with low default version if not found
-                sPrefix += "-S1-00-00";
-            }
-
-            return sPrefix;
+            else createTaskEntry("Script not loaded", scriptTaskResult.fail);
         }
 
 
-        private statusMessage readCoinIDStatusMessage(int deviceID, int index)
-        {
-            statusMessage status = new statusMessage();
-            string coinID = _cct.getCoinID(index, getPeripheralTypeAddress(deviceID));
-
-            if (coinID.Length > 0)
-            {
-                status = createBGWTaskEntry(string.Format("Coin at {0} position {1} is {2}", getPeripheralDescription(deviceID), index, coinID), scriptTaskResult.pass, true);
+        /// <summary>
+        /// On completion of test triggers a data collection at the point of log file generation
+        /// </summary>
+        private void processing_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e) {
+            if (!abortTest) checkOverallResult(true);
+            else {
+                reportDirectProgress(createBGWTaskEntry("User has requested cancellation, please wait ...", scriptTaskResult.not_applicable));
+                abortTest = false;
             }
-            else
-            {
-
-                status = createBGWTaskEntry(string.Format("Failed to read {0} coin at position {1}", getPeripheralDescription(deviceID), index), scriptTaskResult.fail, true);
-            }
-
-            return status;
         }
 
-        private statusMessage readCoinIssueStatusMessage(int deviceID, int index)
-        {
-            statusMessage status = new statusMessage();
-            int coinIssue = _cct.getCoinIssue(index, getPeripheralTypeAddress(deviceID));
-            if (coinIssue > -1)
-            {
-                status = createBGWTaskEntry(string.Format("Coin issue at {0} position {1} is {2}", getPeripheralDescription(deviceID), index, coinIssue), scriptTaskResult.pass, true);
-            }
-            else
-            {
 
-                status = createBGWTaskEntry(string.Format("Failed to read {0} coin issue at position {1}", getPeripheralDescription(deviceID), index), scriptTaskResult.fail, true);
-            }
+        /// <summary>
+        /// Update interface with report sent in message text - used for both message interactions with
+        /// BWG and also with ccTalk controller invocation from clsCCTalk instance
+        /// </summary>
+        private void processing_ProgressChanged(object sender, System.ComponentModel.ProgressChangedEventArgs e) {
+            if (!bulkFillModeEnd) {
+                if (e.ProgressPercentage > 0)
+                    pbProgram.Value = e.ProgressPercentage;
+                else {
+                    foreach (statusMessage _sm in ((System.Collections.Generic.List<statusMessage>)e.UserState)) {
+                        // Used strictly for transaction window messages - set visibility of coins to insert and updates levels of coins during test
+                        if (_sm.messageText.Substring(0, 3) == "TX:")
+                            handleTransactionWindowMessage(_sm.messageText);
 
-            return status;
-        }
+                        // Handle interactive user callouts to show additional windows
+                        else if (_sm.messageText.Substring(0, 3) == "IX:")
+                            handleInteractWindowMessage(_sm.messageText);
 
-        private string readCoinID(int deviceID, int index)
-        {
-            return _cct.getCoinID(index, getPeripheralTypeAddress(deviceID));
-        }
+                        // Handle interactive user callouts with OK Buttons
+                        else if (_sm.messageText.Substring(0, 3) == "OX:")
+                            handleInteractOKWindowMessage(_sm.messageText);
 
-        private void doCoinSpecUpgradeIfRequired()
-        {
+                        // Handle summary display separately
+                        else if (_sm.interactiveMassageType == interactiveMessageType.SUMMARY)
+                            txtConfigSummary.Text = "Config Summary: " + _sm.messageText.Substring(1, _sm.messageText.Length - 1);
 
-            reportDirectProgress(createBGWTaskEntry("Began checking all coin specs", scriptTaskResult.not_applicable, true));
+                        else lstMessage.Items.Add(displayBGWTaskEntry(_sm));
 
-            if (_scl != null)
-            {
-                reportDirectProgress(createBGWTaskEntry("Coin Specs previously programmed to Coin Acceptor", scriptTaskResult.not_applicable, true));
-                for (int i = 0; i < 16; i++)
-                {
-                    reportDirectProgress(createBGWTaskEntry(string.Format("Coin Acceptor Position {0:D2}: {1} issue {2}", i + 1, _cct.getPeripheralCurrencyName(peripheralTypes.COIN_ACCEPTOR), _cct.getCoinIssue(i + 1, peripheralAddress.COIN_ACCEPTOR)), scriptTaskResult.not_applicable, true));
+                        // Stop test on current failure and hide spinning progress widget
+                        if (_sm.displayIcon && _sm.iconToolTip.ToLower() == "failed") _bgw.CancelAsync();
+
+                        // Handle cancellation of ongoing script
+                        if (_sm.iconToolTip.ToLower() == "cancel") {
+                            btnCancel.IsHitTestVisible = false; // Test no longer running - nothing left to cancel
+                            btnFill.IsHitTestVisible = btnPurge.IsHitTestVisible = true;
+                            cvsCancel.Visibility = System.Windows.Visibility.Collapsed;
+                        }
+                    }
+                    // ensure ListBox auto scrolls with new items
+                    if (lstMessage.Items.Count > 2)
+                        lstMessage.ScrollIntoView(lstMessage.Items[lstMessage.Items.Count - 1]);
                 }
-
-                reportDirectProgress(createBGWTaskEntry("Coin Specs previously programmed to Transfer Chamber", scriptTaskResult.not_applicable, true));
-                for (int i = 0; i < 16; i++)
-                {
-                    reportDirectProgress(createBGWTaskEntry(string.Format("Transfer Chamber Position {0:D2}: {1} issue {2}", i + 1, _cct.getPeripheralCurrencyName(peripheralTypes.DENOMINATOR_1), _cct.getCoinIssue(i + 1, peripheralAddress.DENOMINATOR_1)), scriptTaskResult.not_applicable, true));
-                }
-
-                reportDirectProgress(createBGWTaskEntry("Coin Specs previously programmed to Active Cashbox", scriptTaskResult.not_applicable, true));
-                for (int i = 0; i < 16; i++)
-                {
-                    reportDirectProgress(createBGWTaskEntry(string.Format("Active Cashbox Position {0:D2}: {1} issue {2}", i + 1, _cct.getPeripheralCurrencyName(peripheralTypes.DENOMINATOR_2), _cct.getCoinIssue(i + 1, peripheralAddress.DENOMINATOR_2)), scriptTaskResult.not_applicable, true));
-                }
-
-                List<coinSpec> coinSpecListMinToProgram = buildLatestCoinSpecs(_csSourceFolder);
-                reportDirectProgress(createBGWTaskEntry("Built list of current coin specs from local spec source folder", scriptTaskResult.not_applicable, true));
-
-                if (confirmAllRequiredSpecsFound(coinSpecListMinToProgram))
-                {
-                    checkCoinSpecsPresent(coinSpecListMinToProgram, _csSourceFolder);
-                }
-
             }
-            else
-            {
-                reportDirectProgress(createBGWTaskEntry("Unable to check coin specs, requirements are not loaded", scriptTaskResult.fail, true));
+            else {
+                bulkFillModeEnd = false; // the bgw will save updates to UI for bulkFillModeEnd and executor of doBulkFillCancel which set it - timing issue - fix here
+                _bgw.CancelAsync();
+                bulkFillMode = false; // To kick off closing of job started in manualFill_DoWork()
             }
-
-            reportDirectProgress(createBGWTaskEntry("Finished checking all coin specs", scriptTaskResult.not_applicable, true));
         }
 
-        private void doCoinIssueUpgradeIfRequired()
-        {
-            List<coinSpec> coinSpecListMinToProgram = buildLatestCoinSpecs(_csSourceFolder);
-            checkCoinSpecIssues(coinSpecListMinToProgram, _csSourceFolder);
+        private void processing_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e) {
+            _sddFP = string.Empty; // Initial state
+
+            // Process user supplied script
+            processScript((System.Xml.XmlElement)e.Argument);
+
+            // handle user cancellation
+            if (_bgw.CancellationPending) {
+                reportDirectProgress(createBGWTaskEntry("Test has been cancelled", scriptTaskResult.cancel));
+            }
         }
     }
 }

@@ -15,7 +15,7 @@ namespace ccTalk
         /// <summary>
         /// ccTalk destination address: the controller relays the factory mode commands
         /// </summary>
-        private int _dest = 55;
+        private int _dest = (int)peripheralAddress.CONTROLLER;
         /// <summary>
         /// ccTalk source address
         /// </summary>

@@ -30,7 +30,7 @@ namespace ccTalk
         /// <summary>
         /// ccTalk destination address
         /// </summary>
-        private int _dest = 55;
+        private int _dest = (int)peripheralAddress.CONTROLLER;
         /// <summary>
         /// ccTalk source address
         /// </summary>
@@ -406,7 +406,7 @@ namespace ccTalk
             packet[1] = 2; //length
             packet[2] = (byte)_src; //source
             packet[3] = 0x60; //hdr - read sorter channel override status
-            packet[4] = 0xf3; //sub hdr - v3 version
+            packet[4] = (byte)ccTalkSubHeaderMech.READ_COIN_ISSUE; //sub hdr - v3 version
             packet[5] = (byte)index; //indexer
             packet[6] = buildSimpleCCTalkChecksum(packet);
 
@@ -427,7 +427,7 @@ namespace ccTalk
             packet[1] = 2; //length
             packet[2] = (byte)_src; //source
             packet[3] = 0x60; //hdr - read sorter channel override status
-            packet[4] = 0xf3; //sub hdr - v3 version
+            packet[4] = (byte)ccTalkSubHeaderMech.READ_COIN_ISSUE; //sub hdr - v3 version
             packet[5] = (byte)index; //indexer
             packet[6] = buildSimpleCCTalkChecksum(packet);
 
@@ -448,7 +448,7 @@ namespace ccTalk
             packet[1] = 2; //length
             packet[2] = (byte)_src; //source
             packet[3] = 0x60; //hdr - read sorter channel override status
-            packet[4] = 0xf3; //sub hdr - v3 version
+            packet[4] = (byte)ccTalkSubHeaderMech.READ_COIN_ISSUE; //sub hdr - v3 version
             packet[5] = (byte)index; //indexer
             packet[6] = buildSimpleCCTalkChecksum(packet);
 
@@ -1209,7 +1209,7 @@ namespace ccTalk
                     packet[1] = Convert.ToByte(blockLength + 1); //length
                     packet[2] = (byte)_src; //source
                     packet[3] = 0x60; //hdr - program device data
-                    packet[4] = 0xfe; //sub header
+                    packet[4] = (byte)ccTalkSubHeaderMech.UPLOAD_PACKET_DATA; //sub header
                     for (int loop = 0; loop < blockLength; loop++)
                         packet[5 + loop] = fileBlock[loop];
                     packet[packet.Length - 1] = buildSimpleCCTalkChecksum(packet);
@@ -1275,7 +1275,7 @@ namespace ccTalk
                     packet[1] = Convert.ToByte(blockLength + 1); //length
                     packet[2] = (byte)_src; //source
                     packet[3] = 0x60; //hdr - program device data
-                    packet[4] = 0xfe; //sub header
+                    packet[4] = (byte)ccTalkSubHeaderMech.UPLOAD_PACKET_DATA; //sub header
                     for (int loop = 0; loop < blockLength; loop++)
                         packet[5 + loop] = fileBlock[loop];
                     packet[packet.Length - 1] = buildSimpleCCTalkChecksum(packet);
@@ -1313,7 +1313,7 @@ namespace ccTalk
             packet[1] = 1; //length
             packet[2] = (byte)_src; //source
             packet[3] = 0x60; //hdr - prepare for device programming
-            packet[4] = 0xff; //data
+            packet[4] = (byte)ccTalkSubHeaderMech.BEGIN_PACKET_UPLOAD; //data
             packet[5] = buildSimpleCCTalkChecksum(packet);
 
             _hid.WriteCCTalk(packet, 0, 0, true, false);
@@ -1329,7 +1329,7 @@ namespace ccTalk
             packet[1] = 1; //length
             packet[2] = (byte)_src; //source
             packet[3] = 0x60; //hdr - end coin spec
-            packet[4] = 0xfd; //data
+            packet[4] = (byte)ccTalkSubHeaderMech.END_PACKET_UPLOAD; //data
             packet[5] = buildSimpleCCTalkChecksum(packet);
 
             _hid.WriteCCTalk(packet, 0, 0, true, false);
@@ -1344,7 +1344,7 @@ namespace ccTalk
             packet[1] = 2; //length
             packet[2] = (byte)_src; //source
             packet[3] = 0x60; //hdr - end coin spec
-            packet[4] = 0xfd; //data
+            packet[4] = (byte)ccTalkSubHeaderMech.END_PACKET_UPLOAD; //data
             packet[5] = (byte)index; //data
             packet[6] = buildSimpleCCTalkChecksum(packet);
 
@@ -1360,7 +1360,7 @@ namespace ccTalk
             packet[1] = 2; //length
             packet[2] = (byte)_src; //source
             packet[3] = 0x60; //hdr - end coin spec
-            packet[4] = 0xfd; //data
+            packet[4] = (byte)ccTalkSubHeaderMech.END_PACKET_UPLOAD; //data
             packet[5] = (byte)index; //data
             packet[6] = buildSimpleCCTalkChecksum(packet);
 
@@ -1377,7 +1377,7 @@ namespace ccTalk
             packet[1] = 2; //length
             packet[2] = (byte)_src; //source
             packet[3] = 0x60; //hdr - delete coin spec
-            packet[4] = 0xf9; //data
+            packet[4] = (byte)ccTalkSubHeaderMech.DELETE_COIN_SPEC; //data
             packet[5] = (byte)channel; //data
             packet[6] = buildSimpleCCTalkChecksum(packet);
 
@@ -1394,7 +1394,7 @@ namespace ccTalk
             packet[1] = 1; //length
             packet[2] = (byte)_src; //source
             packet[3] = 0x60; //hdr - delete coin spec
-            packet[4] = 0xf5; //data
+            packet[4] = (byte)ccTalkSubHeaderMech.DELECT_ALL_COIN_SPECS; //data
             packet[5] = buildSimpleCCTalkChecksum(packet);
 
             _hid.WriteCCTalk(packet, 0, 0, true, false);
@@ -1518,7 +1518,7 @@ namespace ccTalk
             packet[1] = 1; //length
             packet[2] = (byte)_src; //source
             packet[3] = 0x64; //hdr - perform custom command
-            packet[4] = 200; //indexer
+            packet[4] = (byte)ccTalkSubHeaderXchange.REQUEST_RETAIL_FAULT_CODE; //indexer
             packet[5] = buildSimpleCCTalkChecksum(packet);
 
             _hid.WriteCCTalk(packet);
@@ -1534,7 +1534,7 @@ namespace ccTalk
             packet[1] = 1; //length
             packet[2] = (byte)_src; //source
             packet[3] = 0x64; //hdr - perform custom command
-            packet[4] = 157; //indexer
+            packet[4] = (byte)ccTalkSubHeaderXchange.REQUEST_NON_FATAL_ERROR_BUFFER; //indexer
             packet[5] = buildSimpleCCTalkChecksum(packet);
 
             _hid.WriteCCTalk(packet);
@@ -1550,7 +1550,7 @@ namespace ccTalk
             packet[1] = 1; //length
             packet[2] = (byte)_src; //source
             packet[3] = 0x64; //hdr - perform custom command
-            packet[4] = 156; //indexer
+            packet[4] = (byte)ccTalkSubHeaderXchange.REQUEST_DISPENSE_FAILURE_CODE; //indexer
             packet[5] = buildSimpleCCTalkChecksum(packet);
 
             _hid.WriteCCTalk(packet);
@@ -1581,7 +1581,7 @@ namespace ccTalk
             packet[1] = 1; //length
             packet[2] = (byte)_src; //source
             packet[3] = 100; //hdr - request coin out list
-            packet[4] = 193; //sub hdr
+            packet[4] = (byte)ccTalkSubHeaderXchange.REQUEST_COINS_OUT_BY_TYPE; //sub hdr
             packet[5] = buildSimpleCCTalkChecksum(packet);
 
             _hid.WriteCCTalk(packet);
@@ -1618,7 +1618,7 @@ namespace ccTalk
             packet[1] = 2; //length
             packet[2] = (byte)_src; //source
             packet[3] = 100; //hdr - read master coin list ids
-            packet[4] = 199; //master sub hdr
+            packet[4] = (byte)ccTalkSubHeaderXchange.REQUEST_MASTER_COIN_CHANNEL; //master sub hdr
             packet[5] = (byte)channelID; //data
             packet[6] = buildSimpleCCTalkChecksum(packet);
 
@@ -1635,7 +1635,7 @@ namespace ccTalk
             packet[1] = 1; //length
             packet[2] = (byte)_src; //source
             packet[3] = 100; //hdr - request magzaine contents
-            packet[4] = 186; //data
+            packet[4] = (byte)ccTalkSubHeaderXchange.REQUEST_MAGAZINE_CONTENT; //data
             packet[5] = buildSimpleCCTalkChecksum(packet);
 
             _hid.WriteCCTalk(packet);
@@ -1680,7 +1680,7 @@ namespace ccTalk
             packet[1] = 7; //length
             packet[2] = (byte)_src; //source
             packet[3] = 100; //hdr - dispense from magazine
-            packet[4] = 161; //data
+            packet[4] = (byte)ccTalkSubHeaderXchange.DISPENSE_FROM_MAGAZINE; //data
             for (int loop = 0; loop < 6; loop++)
                 packet[5 + loop] = (byte)magazine[loop]; //data
             packet[11] = buildSimpleCCTalkChecksum(packet);
@@ -1715,7 +1715,7 @@ namespace ccTalk
             packet[1] = 1; //length
             packet[2] = (byte)_src; //source
             packet[3] = 100; //hdr - prime magazine
-            packet[4] = 166; //data
+            packet[4] = (byte)ccTalkSubHeaderXchange.PRIME_MAGAZINE; //data
             packet[5] = buildSimpleCCTalkChecksum(packet);
 
             _hid.WriteCCTalk(packet);
@@ -1767,7 +1767,7 @@ namespace ccTalk
             packet[1] = 1; //length
             packet[2] = (byte)_src; //source
             packet[3] = 100; //hdr - read opto states fast
-            packet[4] = 158; //data
+            packet[4] = (byte)ccTalkSubHeaderXchange.FAST_POLL_OPTO_STATES; //data
             packet[5] = buildSimpleCCTalkChecksum(packet);
 
             _hid.WriteCCTalk(packet);
@@ -1832,7 +1832,7 @@ namespace ccTalk
             packet[1] = 2; //length
             packet[2] = (byte)_src; //source
             packet[3] = 0x64; //hdr - read sdd data
-            packet[4] = 198; //sub hdr - read sdd block data
+            packet[4] = (byte)ccTalkSubHeaderXchange.REQUEST_SDD_FILE; //sub hdr - read sdd block data
             packet[5] = (byte)blockIndex; //data
             packet[6] = buildSimpleCCTalkChecksum(packet);
 
@@ -1876,7 +1876,7 @@ namespace ccTalk
             packet[1] = 2; //length
             packet[2] = (byte)_src; //source
             packet[3] = 0x64; //hdr - perform custom command
-            packet[4] = 0xa3; //data - Replacement Part Number Header
+            packet[4] = (byte)ccTalkSubHeaderXchange.REQUEST_REPLACEMENT_PART; //data - Replacement Part Number Header
             packet[5] = (byte)partNumberType; //data - part number  required
             packet[6] = buildSimpleCCTalkChecksum(packet);
 
@@ -1897,7 +1897,7 @@ namespace ccTalk
             packet[1] = 2; //length
             packet[2] = (byte)_src; //source
             packet[3] = 0x64; //hdr - perform custom command
-            packet[4] = 0xb1; //data - Service port data - double blind
+            packet[4] = (byte)ccTalkSubHeaderXchange.REQUEST_SERVICE_REPORT; //data - Service port data - double blind
             packet[5] = (byte)reportType; //data
             packet[6] = buildSimpleCCTalkChecksum(packet);
 
@@ -1948,8 +1948,8 @@ namespace ccTalk
             packet[1] = 4; //length
             packet[2] = (byte)_src; //source
             packet[3] = 0x64; //hdr - perform custom command
-            packet[4] = 0xa8; //Switch debris flap
-            packet[5] = (byte)(openFlap ? (int)1 : (int)0); //Open/close
+            packet[4] = (byte)ccTalkSubHeaderXchange.MODIFY_DEBRIS_FLAP; //Switch debris flap
+            packet[5] = (byte)(openFlap ? 1 : 0); //Open/close
             packet[6] = timer[0]; //timeout lsb
             packet[7] = timer[1];
             packet[8] = buildSimpleCCTalkChecksum(packet);
@@ -1972,7 +1972,7 @@ namespace ccTalk
             packet[1] = 3; //length
             packet[2] = (byte)_src; //source
             packet[3] = 0x64; //hdr - perform custom command
-            packet[4] = 0xb8; //Set front panel LED
+            packet[4] = (byte)ccTalkSubHeaderXchange.SET_FRONT_PANEL_LED; //Set front panel LED
             packet[5] = (byte)led; //Led index
             packet[6] = (byte)color; //LED colour
             packet[7] = buildSimpleCCTalkChecksum(packet);
@@ -2024,7 +2024,7 @@ namespace ccTalk
                 packet[1] = 225; //length
                 packet[2] = (byte)_src; //source
                 packet[3] = 100; //hdr - perform custom command
-                packet[4] = 179; //Configure Host ID
+                packet[4] = (byte)ccTalkSubHeaderXchange.SET_HOST_ID_STRINGS; //Configure Host ID
 
                 packet = addStringToHostIDCMD(5, 24, packet, Retailer);
                 packet = addStringToHostIDCMD(29, 24, packet, ComputerName);
@@ -2293,7 +2293,7 @@ namespace ccTalk
             packet[1] = 2; //length
             packet[2] = (byte)_src; //source
             packet[3] = 100; //hdr - perform custom command - extended pre defined
-            packet[4] = 170; //custom command - bulk mode enter
+            packet[4] = (byte)ccTalkSubHeaderXchange.ENTER_BULK_FILL_MODE; //custom command - bulk mode enter
             packet[5] = (byte)(useBulkFlap ? 0 : 1); //sub hdr - 0=bulk flap 1=coin acceptor reject position
             packet[6] = buildSimpleCCTalkChecksum(packet);
 
@@ -2314,7 +2314,7 @@ namespace ccTalk
             packet[1] = 1; //length
             packet[2] = (byte)_src; //source
             packet[3] = 100; //hdr - perform custom command - extended pre defined
-            packet[4] = 169; //custom command - bulk mode exit
+            packet[4] = (byte)ccTalkSubHeaderXchange.EXIT_BULK_FILL_MODE; //custom command - bulk mode exit
             packet[5] = buildSimpleCCTalkChecksum(packet);
 
             _hid.WriteCCTalk(packet);
@@ -2333,7 +2333,7 @@ namespace ccTalk
             packet[1] = 4; //length
             packet[2] = (byte)_src; //source
             packet[3] = 100; //hdr - perform custom command - extended pre defined
-            packet[4] = 189; //custom command - purge sorter cassette
+            packet[4] = (byte)ccTalkSubHeaderXchange.PURGE_CASHBOX_TO_EXIT_CUP; //custom command - purge sorter cassette
             packet[5] = 0; //data
             packet[6] = 0; //data
             packet[7] = 0; //data

@@ -547,8 +547,8 @@ namespace CR5000ControlWPF
 				Thread.Sleep(200);
 				reg = _cct.cashboxGetStatus();
 			}
-			while ((((int)reg & 1024) != 1024) && DateTime.Now < ts);
-			return (((int)reg & 1024) == 1024);
+			while (((reg & 1024) != 1024) && DateTime.Now < ts);
+			return ((reg & 1024) == 1024);
 		}
 
 		private bool waitForCashboxBeltStopUseStatus(int timeout)
@@ -561,8 +561,8 @@ namespace CR5000ControlWPF
 				Thread.Sleep(200);
 				reg = _cct.cashboxGetStatus();
 			}
-			while ((((int)reg & 1024) == 1024) && DateTime.Now < ts);
-			return !(((int)reg & 1024) == 1024);
+			while (((reg & 1024) == 1024) && DateTime.Now < ts);
+			return !((reg & 1024) == 1024);
 		}
 
 		private bool waitForCashboxBeltStop(int timeout)

@@ -284,9 +284,7 @@ namespace CR5000ControlWPF
 
         private bool deleteExistingCoinSpecs()
         {
-            bool retVal = true;
-            retVal = _cct.deleteCoinSpecAllChannels();
-            return retVal;
+            return _cct.deleteCoinSpecAllChannels();
         }
 
         private bool updateCoinSpec(int index, string filepath)

@@ -816,8 +816,7 @@ namespace CR5000ControlWPF
         /// <returns></returns>
         private int readSerialNumberInt(int deviceID)
         {
-            int sn = _cct.getPeripheralSerialNumber((ccTalk.peripheralTypes)deviceID);
-            return sn;
+            return _cct.getPeripheralSerialNumber((ccTalk.peripheralTypes)deviceID);
         }
 
         /// <summary>

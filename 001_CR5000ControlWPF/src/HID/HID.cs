@@ -48,7 +48,7 @@ namespace HID
                         if (Libraries.HidD_GetPreparsedData(_sfh, ref _ppdh))
                         {
                             _whdl = Libraries.CreateFile(deviceInfo.Path, Libraries.GenericWrite, 3, IntPtr.Zero, 3, 0, IntPtr.Zero);
-                            _rhdl = Libraries.CreateFile(deviceInfo.Path, Libraries.GenericRead, 3, IntPtr.Zero, 3, 0x40000000, IntPtr.Zero);
+                            _rhdl = Libraries.CreateFile(deviceInfo.Path, Libraries.GenericRead, 3, IntPtr.Zero, 3, Libraries.FileFlagOverlapped, IntPtr.Zero);
                             if (!_whdl.IsInvalid && !_rhdl.IsInvalid)
                             {
                                 Libraries.HidP_GetCaps(_ppdh, ref _hcap);
@@ -69,7 +69,7 @@ namespace HID
 
                 if (_hcap.InputReportByteLength > 0)
                 {
-                    byte[] _buf = new byte[(int)_hcap.InputReportByteLength];
+                    byte[] _buf = new byte[_hcap.InputReportByteLength];
 
                     if (!_rhdl.IsInvalid)
                     {
@@ -209,7 +209,7 @@ namespace HID
 
                 if (_hcap.OutputReportByteLength > 0)
                 {
-                    byte[] _buf = new byte[(int)_hcap.OutputReportByteLength];
+                    byte[] _buf = new byte[_hcap.OutputReportByteLength];
                     bool complete = false;
                     int lastPacketItr = 0;
                     int remainingBytes = remainingPackets;
@@ -223,8 +223,8 @@ namespace HID
                     {
                         if (remainingBytes <= (_hcap.OutputReportByteLength - 1))
                         {
-                            _buf = new byte[(int)_hcap.OutputReportByteLength];
-                            _buf[0] = 0x00;
+                            _buf = new byte[_hcap.OutputReportByteLength];
+                            _buf[0] = __DEFAULT_REPORTID;
                             for (int y = 0; y < (tx.Length - lastPacketItr); y++)
                                 _buf[y + 1] = tx[y + lastPacketItr];
 
@@ -233,8 +233,8 @@ namespace HID
                         }
                         else
                         {
-                            _buf = new byte[(int)_hcap.OutputReportByteLength];
-                            _buf[0] = 0x00;
+                            _buf = new byte[_hcap.OutputReportByteLength];
+                            _buf[0] = __DEFAULT_REPORTID;
                             for (int y = 0; y < (_hcap.OutputReportByteLength - 1); y++)
                                 _buf[y + 1] = tx[y + lastPacketItr];
                             lastPacketItr += (_hcap.OutputReportByteLength - 1);

@@ -67,8 +67,8 @@ namespace SDD {
             }
 
             _fchk = extractByteInt(data, 52, 4);
-            _pcb = (int)data[56];
-            _bom = (int)data[57];
+            _pcb = data[56];
+            _bom = data[57];
             _tmp = extractByteInt(data, 58, 2);
             _fuc = extractByteInt(data, 60, 4);
         }

@@ -488,7 +488,7 @@ namespace CR5000ControlWPF
 			{
 				do
 				{
-					diag = _cct.crazy88();
+					diag = _cct.requestDiagnosticOutput();
 					if (diag.Trim() != "." && diag.Trim() != "")
 						sb.AppendLine(string.Format("{0} {1}", DateTime.Now.ToString("yyyyMMdd HH:mm:ss:fff"), diag));
 				}

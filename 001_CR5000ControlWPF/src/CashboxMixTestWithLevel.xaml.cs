@@ -555,7 +555,7 @@ namespace CR5000ControlWPF
             {
                 do
                 {
-                    s = _cct.crazy88();
+                    s = _cct.requestDiagnosticOutput();
                     if (s.Trim() != "." && s.Trim() != "")
                         sb.AppendLine(string.Format("{0} {1}", DateTime.Now.ToString("yyyyMMdd HH:mm:ss:fff"), s));
 

@@ -1605,7 +1605,7 @@ namespace CR5000ControlWPF
             {
                 do
                 {
-                    dEchoMessage = _cct.crazy88();
+                    dEchoMessage = _cct.requestDiagnosticOutput();
                     // An optimisation for receiving the ack message
                     if (dEchoMessage.Trim() != "." && dEchoMessage.Trim() != "")
                     {

@@ -2431,9 +2431,9 @@ namespace ccTalk
         }
 
         /// <summary>
-        /// Transitions the bootloader to application mode without a programmed firmware file or reset
+        /// Requests the next line of the device's diagnostic output: "." or nothing once all of it has been read
         /// </summary>
-        public string crazy88()
+        public string requestDiagnosticOutput()
         {
             byte[] packet = new byte[5];
             packet[0] = (byte)_dest; //dest
